@@ -1,0 +1,9 @@
+namespace PaymentProcessing.Models.PaymentCompanies
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class IntegraPayReconciliation
+    {
+    }
+}
