@@ -323,9 +323,9 @@ namespace PaymentProcessing
             if (result.IsSuccess)
             {
                 LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
-                TransactionGroup group = (trans.PaymentInfo.IsCreditCard) ? TransactionGroup.Credit : TransactionGroup.Draft;
+                TransactionGroup group = (trans.PaymentInfo.IsCreditCard) ? TransactionGroup.CreditCards : TransactionGroup.ACH;
                 // Posting uses today's date and the branch of the customer on the transaction.
-                // Card payments post to the Credit group and bank payments to the Draft group.
+                // Card payments post to the CreditCards group and bank payments to the ACH group.
                 var posting = new PostPayments(trans.AuditUser, _ConnectionString, branchInfo.Code, processor.ProcessorInfo.MerchantId, group,
                                                true, DateTime.Today.Date, "Posting EFT Payment");
                 var posted = posting.DoPosting(trans);
@@ -462,7 +462,7 @@ namespace PaymentProcessing
                 if (result.IsSuccess)
                 {
                     LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
-                    TransactionGroup group = (trans.PaymentInfo.IsCreditCard) ? TransactionGroup.Credit : TransactionGroup.Draft;
+                    TransactionGroup group = (trans.PaymentInfo.IsCreditCard) ? TransactionGroup.CreditCards : TransactionGroup.ACH;
                     var posting = new PostPayments(trans.AuditUser, _ConnectionString, branchInfo.Code, processor.ProcessorInfo.MerchantId, group,
                                                    true, DateTime.Today.Date, "Posting EFT Payment");
                     var posted = posting.DoPosting(trans);
@@ -858,8 +858,8 @@ namespace PaymentProcessing
 
                         LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
                         TransactionGroup group = (trans.PaymentInfo.IsCreditCard)
-                            ? TransactionGroup.Credit
-                            : TransactionGroup.Draft;
+                            ? TransactionGroup.CreditCards
+                            : TransactionGroup.ACH;
                         var posting = new PostPayments(trans.AuditUser, _ConnectionString, branchInfo.Code,
                             processor.ProcessorInfo.MerchantId, group, true, DateTime.Today.Date, "Posting EFT Payment");
 
@@ -1012,8 +1012,8 @@ namespace PaymentProcessing
 
                     LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
                     TransactionGroup group = (trans.PaymentInfo.IsCreditCard)
-                        ? TransactionGroup.Credit
-                        : TransactionGroup.Draft;
+                        ? TransactionGroup.CreditCards
+                        : TransactionGroup.ACH;
                     var posting = new PostPayments(trans.AuditUser, _ConnectionString, branchInfo.Code,
                         processor.ProcessorInfo.MerchantId, group, true, DateTime.Today.Date, "Posting EFT Payment");
                     var posted = posting.DoPosting(trans); //----- posting

@@ -16,9 +16,9 @@ namespace PaymentProcessing.AutoProcesses {
 
 		private readonly string _prefix;
 
-		const string LoginUrl = "https://{0}auth.paymentsapi.io/login";
-		const string StatusChangeCallFormat = "https://{0}rest.paymentsapi.io/businesses/{1}/transactions/new";
-		const string SandboxPrefix = "sandbox.";
+		internal static readonly string LoginUrl = System.Configuration.ConfigurationManager.AppSettings["IntegraPayLoginUrl"] ?? "https://{0}auth.paymentsapi.io/login";
+		static readonly string StatusChangeCallFormat = System.Configuration.ConfigurationManager.AppSettings["IntegraPayStatusChangeUrl"] ?? "https://{0}rest.paymentsapi.io/businesses/{1}/transactions/new";
+		internal const string SandboxPrefix = "sandbox.";
 
 		public IntegraPayRestApi(PaymentProcessor processor) {
 			_processor = processor;

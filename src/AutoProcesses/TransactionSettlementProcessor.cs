@@ -817,7 +817,7 @@ namespace PaymentProcessing.AutoProcesses
 			{
 				try
 				{
-					var logMessage = string.Format(Resources.LogMessageSettlementRecord, ProcessorType.Integra, settlement);
+					var logMessage = string.Format(Resources.LogMessageSettlementRecord, ProcessorType.IntegraPay, settlement);
 					_logger.Write(logMessage);
 					ServiceLogHelper.Add(_db, "SettleIntegraPayTransactions: " + logMessage, false);
 
@@ -875,11 +875,11 @@ namespace PaymentProcessing.AutoProcesses
 							// These are two independent ifs. A result that is neither settled nor
 							// rejected is still acknowledged and dropped, with no inappropriate
 							// retry as Forte has.
-							if (settlement.IsSettled(ProcessorType.Integra))
+							if (settlement.IsSettled(ProcessorType.IntegraPay))
 							{
 								DoSettlement(settlement, transaction);
 							}
-							if (settlement.IsRejected(ProcessorType.Integra))
+							if (settlement.IsRejected(ProcessorType.IntegraPay))
 							{
 								var rejectResult = DoLateRejection(settlement, transaction);
 								if (!rejectResult.Completed) result.ComposeProblems(rejectResult.Problems);
@@ -890,21 +890,21 @@ namespace PaymentProcessing.AutoProcesses
 							// Changes on a Settled record that match neither test are not
 							// acknowledged and are returned again on the next call. The same holds
 							// for Refunded and PreviouslyFunded below.
-							if (settlement.IsLateRejection(ProcessorType.Integra) || settlement.IsLateRejectionSettled(ProcessorType.Integra))
+							if (settlement.IsLateRejection(ProcessorType.IntegraPay) || settlement.IsLateRejectionSettled(ProcessorType.IntegraPay))
 							{
 								var resultUnfund = DoUnfundTransaction(settlement, transaction);
 								if (!resultUnfund.Completed) result.ComposeProblems(resultUnfund.Problems);
 								_integraPayRestApi.AcknowledgeTransactionStatusChange(settlement.ReferenceId, settlement.ResponseCode, "Contoso Auto Process");
 							}
 
-							if (settlement.IsSettled(ProcessorType.Integra))
+							if (settlement.IsSettled(ProcessorType.IntegraPay))
 							{
 								DoNoStatusChange(settlement, transaction);
 								_integraPayRestApi.AcknowledgeTransactionStatusChange(settlement.ReferenceId, settlement.ResponseCode, "Contoso Auto Process");
 							}
 							break;
 						case TransactionStatus.Refunded:
-							if (settlement.IsSettledRefund(ProcessorType.Integra, true, true))
+							if (settlement.IsSettledRefund(ProcessorType.IntegraPay, true, true))
 							{
 								// The ProcessResult is discarded, so a failed log insert here is
 								// not reported.
@@ -914,7 +914,7 @@ namespace PaymentProcessing.AutoProcesses
 							}
 							break;
 						case TransactionStatus.PreviouslyFunded:
-							if (settlement.IsLateRejectionSettled(ProcessorType.Integra))
+							if (settlement.IsLateRejectionSettled(ProcessorType.IntegraPay))
 							{
 								DoNoStatusChange(settlement, transaction);
 								_integraPayRestApi.AcknowledgeTransactionStatusChange(settlement.ReferenceId, settlement.ResponseCode, "Contoso Auto Process");

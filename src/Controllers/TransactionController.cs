@@ -15,11 +15,9 @@ using PaymentProcessing.Models.Miscellaneous;
 using PaymentProcessing.Models.Payments;
 using PaymentProcessing.Models.Processors;
 using PaymentProcessing.Processors;
-using PaymentProcessing.Processors.Adapters;
 using PaymentProcessing.Processors.Exceptions;
 using PaymentProcessing.Processors.Forte;
 using PaymentProcessing.Processors.Logging;
-using PaymentProcessing.Processors.Sage;
 using PaymentProcessing.Properties;
 using PaymentProcessing.Utility;
 using PaymentProcessing.Utility.Logging;
@@ -381,7 +379,7 @@ namespace PaymentProcessing.Controllers
                                 {
                                     // We got a declined transaction
                                     prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "",
-                                                                                  TransactionStatus.Declined, processorResult.ResponseType ?? "",
+                                                                                  TransactionStatus.Rejected, processorResult.ResponseType ?? "",
                                                                                   processorResult.ResponseCode ?? "", processorResult.Message ?? "",
                                                                                   processorResult.AuthCode ?? "");
                                     if (prob.Problem != ProcessProblem.None)
@@ -407,7 +405,7 @@ namespace PaymentProcessing.Controllers
                                 {
                                     // We got a declined transaction
                                     prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "",
-                                                                                  TransactionStatus.Declined, processorResult.ResponseType ?? "",
+                                                                                  TransactionStatus.Rejected, processorResult.ResponseType ?? "",
                                                                                   processorResult.ResponseCode ?? "", processorResult.Message ?? "",
                                                                                   processorResult.AuthCode ?? "");
                                     if (prob.Problem != ProcessProblem.None)
@@ -455,7 +453,7 @@ namespace PaymentProcessing.Controllers
                                     // The unknown response type is passed both as the response
                                     // type and as unknownResponseType, and the record is saved as
                                     // Declined.
-                                    prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "", TransactionStatus.Declined, status, processorResult.ResponseCode ?? "",
+                                    prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "", TransactionStatus.Rejected, status, processorResult.ResponseCode ?? "",
                                         processorResult.Message ?? "", processorResult.AuthCode ?? "", true, null, status, null);
 
                                     if (prob.Problem != ProcessProblem.None)
@@ -532,7 +530,7 @@ namespace PaymentProcessing.Controllers
                                 {
                                     // We got a declined transaction
                                     prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "",
-                                                                                  TransactionStatus.Declined, processorResult.ResponseType ?? "",
+                                                                                  TransactionStatus.Rejected, processorResult.ResponseType ?? "",
                                                                                   processorResult.ResponseCode ?? "", processorResult.Message ?? "",
                                                                                   processorResult.AuthCode ?? "");
                                     if (prob.Problem != ProcessProblem.None)
@@ -556,7 +554,7 @@ namespace PaymentProcessing.Controllers
                                 {
                                     // We got a declined transaction
                                     prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "",
-                                                                                  TransactionStatus.Declined, processorResult.ResponseType ?? "",
+                                                                                  TransactionStatus.Rejected, processorResult.ResponseType ?? "",
                                                                                   processorResult.ResponseCode ?? "", processorResult.Message ?? "",
                                                                                   processorResult.AuthCode ?? "");
                                     if (prob.Problem != ProcessProblem.None)
@@ -596,7 +594,7 @@ namespace PaymentProcessing.Controllers
                                 }
                                 else
                                 {
-                                    prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "", TransactionStatus.Declined, status, processorResult.ResponseCode ?? ""
+                                    prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "", TransactionStatus.Rejected, status, processorResult.ResponseCode ?? ""
                                         , processorResult.Message ?? "", processorResult.AuthCode ?? "", true, null, status, null);
                                     if (prob.Problem != ProcessProblem.None)
                                     {
@@ -810,7 +808,7 @@ namespace PaymentProcessing.Controllers
 
                     // First we have to call the pending EFT function.
                     var postPayment = new PostPayments("Administrator", _connectionString, transaction.BranchCode,
-                        transaction.MerchantId, transaction.IsCreditCard ? TransactionGroup.CreditCard : TransactionGroup.Bank,
+                        transaction.MerchantId, transaction.IsCreditCard ? TransactionGroup.CreditCards : TransactionGroup.ACH,
                         true, DateTime.Today.Date, "Posting EFT Payment");
 
                     var unpostResult = postPayment.ReversePosting(transaction.AchId);
@@ -981,7 +979,7 @@ namespace PaymentProcessing.Controllers
                     return result;
                 }
 
-                var paymentGroup = transaction.IsCreditCard ? TransactionGroup.CreditCard : TransactionGroup.Bank;
+                var paymentGroup = transaction.IsCreditCard ? TransactionGroup.CreditCards : TransactionGroup.ACH;
                 var postPayment = new PostPayments(UserCode, _connectionString, branchCode, transaction.MerchantId, paymentGroup, true, DateTime.Today.Date, "Posting EFT Payment");
                 // DoPosting's result replaces the empty result created above.
                 result = postPayment.DoPosting(transaction);

@@ -95,7 +95,7 @@ namespace PaymentProcessing.DataServices
         public bool CheckCompanyAccountingPeriod()
         {
             // Passes the connection string, not Db, so the handler opens its own connection.
-            var handler = new AccountPeriodHandler(Db.ConnectionString);
+            var handler = new AccountPeriodHandler(Db.ConnectionString, null);
 
             var result = handler.PostingEnabled(DateTime.Today);
             if (result)

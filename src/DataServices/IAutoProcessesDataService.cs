@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ComBase;
 using ComBase.Data;
-using PaymentProcessing.Collections;
 using PaymentProcessing.Data.PaymentCompanies;
 using PaymentProcessing.Data.Processors;
 using PaymentProcessing.Models.Processors;

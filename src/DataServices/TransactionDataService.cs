@@ -7,7 +7,6 @@ using ComBase.SedonaOffice;
 using PaymentProcessing.Extensions;
 using PaymentProcessing.Models;
 using PaymentProcessing.Models.Deposits;
-using PaymentProcessing.Models.LocalTypes;
 using PaymentProcessing.Models.Miscellaneous;
 using PaymentProcessing.Models.Payments;
 using PaymentProcessing.Models.Processors;

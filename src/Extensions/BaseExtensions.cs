@@ -4,9 +4,9 @@ namespace PaymentProcessing.Extensions
 {
     public static class BaseExtensions
     {
-        public static char ToYN(this bool a)
+        public static string ToYN(this bool a)
         {
-            return a ? 'Y' : 'N';
+            return a ? "Y" : "N";
         }
 
         /// <summary>

@@ -138,7 +138,7 @@ namespace PaymentProcessing.Extensions
                     // Forte eChecks are judged by direction: a sale settles as a "deposit" and a
                     // refund as a "withdrawal". Cards need a response code starting with "s" plus
                     // a response type.
-                    return result.Method == PaymentType.ECheck ? result.ResponseType.Equals(isRefund ? "withdrawal" : "deposit", 
+                    return result.Method == PaymentType.Bank ? result.ResponseType.Equals(isRefund ? "withdrawal" : "deposit", 
                                StringComparison.CurrentCultureIgnoreCase) 
                                : result.ResponseCode.StartsWith("s", StringComparison.CurrentCultureIgnoreCase) && result.ResponseType != null;
                 case ProcessorType.IntegraPay:
@@ -183,7 +183,7 @@ namespace PaymentProcessing.Extensions
                     // For eChecks, fromRefund picks "withdrawal" whatever isRefund is; the
                     // isRefund branch only applies when fromRefund is false. Cards check for "s"
                     // when fromRefund is true and "r" otherwise.
-                    return result.Method == PaymentType.ECheck ? result.ResponseType.Equals(fromRefund ? "withdrawal" : isRefund ? "deposit" : "withdrawal", StringComparison.CurrentCultureIgnoreCase)
+                    return result.Method == PaymentType.Bank ? result.ResponseType.Equals(fromRefund ? "withdrawal" : isRefund ? "deposit" : "withdrawal", StringComparison.CurrentCultureIgnoreCase)
                                : result.ResponseCode.StartsWith(fromRefund ? "s" : "r", StringComparison.CurrentCultureIgnoreCase) && result.ResponseType != null;
                 case ProcessorType.IntegraPay:
                     // IntegraPay marks a settled refund with the code "rf".

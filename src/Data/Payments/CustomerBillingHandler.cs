@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using PaymentProcessing.Extensions;
 using PaymentProcessing.Processors;
 using PaymentProcessing.Models.Payments;
+using PaymentProcessing.Models.Processors;
 using PaymentProcessing.Data.Customers;
 using PaymentProcessing.Processors.Logging;
 

@@ -719,7 +719,7 @@ namespace PaymentProcessing.Data.Processors
 
             // Edits are logged against the customer table, keyed by customer number, not by the
             // ACH id.
-            EditLog.Add(_db.ConnectionString, _UserCode ?? EditLog.DefaultUser, "AR_Customer", editType, "Customer_Number", info.CustomerNumber, desc);
+            EditLog.Add(_db.ConnectionString, _UserCode ?? EditLog.DefaultUser, "AR_Customer", editType, "Customer_Number", info.CustomerNumber, desc, null);
         }
 
         /// <summary>

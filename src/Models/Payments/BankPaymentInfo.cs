@@ -8,7 +8,7 @@ namespace PaymentProcessing.Models.Payments
         #region IPaymentInfo Members
         public override PaymentProcessing.Processors.PaymentType PaymentType
         {
-            get { return PaymentType.Ach; }
+            get { return PaymentType.Bank; }
         }
 
         public bool Scanned { get; set; }

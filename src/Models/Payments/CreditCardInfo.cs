@@ -8,7 +8,7 @@ namespace PaymentProcessing.Models.Payments
         #region IPaymentInfo Members
         public override PaymentProcessing.Processors.PaymentType PaymentType
         {
-            get { return PaymentType.Card; }
+            get { return PaymentType.CreditCard; }
         }
 
         public string PostalCode { get; set; }

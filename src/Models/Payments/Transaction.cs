@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using PaymentProcessing.Extensions;
+using PaymentProcessing.Models.Processors;
 using PaymentProcessing.Processors;
 
 namespace PaymentProcessing.Models.Payments
@@ -400,13 +401,6 @@ namespace PaymentProcessing.Models.Payments
         public bool IsCredit { get; set; }
 
         public string TransactionReference { get; set; }
-
-        string IProcessorTransaction.PaymentType
-        {
-            // The processor payment type is the TransactionGroup enum name, for example
-            // "CreditCards" or "ACH".
-            get { return TransactionGroup.ToString(); }
-        }
 
         internal string TransStatus { get; set; }
 

@@ -30,6 +30,7 @@ namespace PaymentProcessing.Models.Processors {
         public string Phone { get; set; }
 
         public string CountryCode { get; set; }
+        string IBillingAddress.Country { get => CountryCode; set => CountryCode = value; }
 
         public string CustomerNumber { get; set; }
 

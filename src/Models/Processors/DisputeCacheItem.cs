@@ -52,7 +52,7 @@ namespace PaymentProcessing.Models.Processors
         {
             get {
                 switch (Status) {
-                    case DisputeStatus.DocsNeeded: return "Documents Needed";
+                    case DisputeStatus.DocumentsNeeded: return "Documents Needed";
                     case DisputeStatus.Reviewing: return "Reviewing";
                     case DisputeStatus.Pending: return "Pending";
                     case DisputeStatus.Won: return "Won";

@@ -1,0 +1,8 @@
+namespace PaymentProcessing.Processors {
+	public enum BankAccountType {
+		Unknown,
+		Checking,
+		Savings,
+		AnyType
+	}
+}

@@ -1,0 +1,9 @@
+namespace PaymentProcessing.Processors {
+	public interface IBillingAddress {
+		string FirstName { get; set; }
+
+		string LastName { get; set; }
+
+		string Country { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace PaymentProcessing.Processors {
+	/// <summary>
+	/// Marks payment information kept for a customer (cards and bank accounts on file).
+	/// </summary>
+	public interface ICustomerPaymentInfo {
+	}
+}
