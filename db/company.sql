@@ -474,8 +474,7 @@ CREATE TABLE AR_ACH_Update_Log (
 -- Deposits, payment applications
 -- ---------------------------------------------------------------------------------------------
 
--- A bank deposit. Deposit_Check_Id and ACH_Id are read by the chargeback memo update in
--- TransactionSettlementProcessor.DoResettleTransaction.
+-- A bank deposit.
 CREATE TABLE AR_Deposit (
 	Deposit_Id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
 	Description VARCHAR(255) NOT NULL DEFAULT '',
@@ -483,9 +482,7 @@ CREATE TABLE AR_Deposit (
 	Deposit_Date DATETIME NOT NULL DEFAULT '1899-12-30',
 	Amount DECIMAL(18,2) NOT NULL DEFAULT 0,
 	Items INT NOT NULL DEFAULT 0,
-	Reconciled CHAR(1) NOT NULL DEFAULT 'N',
-	Deposit_Check_Id INT NOT NULL DEFAULT 1,
-	ACH_Id INT NOT NULL DEFAULT 1
+	Reconciled CHAR(1) NOT NULL DEFAULT 'N'
 );
 
 CREATE TABLE AR_Deposit_Batch (
@@ -1740,6 +1737,14 @@ BEGIN
 	WHERE r.Deposit_Id = deposit_id AND deposit_id > 1;
 	DELETE r FROM GL_Register r WHERE r.Deposit_Id = deposit_id AND deposit_id > 1;
 	DELETE d FROM AR_Deposit d WHERE d.Deposit_Id = deposit_id AND deposit_id > 1;
+END//
+
+CREATE PROCEDURE Deposit_Get(IN deposit_id INT)
+BEGIN
+	SELECT d.Deposit_Id, d.Description, a.Account_Code AS Bank_Account_Code, d.Deposit_Date, d.Amount, d.Items, d.Reconciled
+	FROM AR_Deposit d
+	JOIN GL_Account a ON a.Account_Id = d.Bank_Account_Id
+	WHERE d.Deposit_Id = deposit_id AND deposit_id > 1;
 END//
 
 -- The register of a bank deposit: the amount debited to the deposit's bank account and

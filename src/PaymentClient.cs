@@ -151,6 +151,7 @@ namespace PaymentProcessing
                 AccountName = accountName,
                 AccountType = type, 
                 LastFourDigits = accountNumber.Right(4),
+                BankCode = routingNumber,
             };
             info.Encrypt(accountNumber);
             return AddBank(info);
@@ -174,6 +175,7 @@ namespace PaymentProcessing
                 AccountType = type, 
                 LastFourDigits = lastFourDigits,
                 Token = token,
+                BankCode = routingNumber,
             };
             return AddBank(info);
         }
@@ -293,6 +295,7 @@ namespace PaymentProcessing
             }
             if (String.IsNullOrWhiteSpace(trans.AuditUser))
                 trans.AuditUser = _SedonaUser ?? "SedonaEFT";
+            trans.MerchantId = processor.ProcessorInfo.MerchantId;
 
             // The invoice rows are added after the transaction record and reference it through
             // trans.Id, so they must follow Add.
@@ -375,7 +378,7 @@ namespace PaymentProcessing
                         // is rethrown as ArgumentOutOfRangeException on "reference", with the
                         // parse error kept as the inner exception.
                         int inv = int.Parse(reference);
-                        var ip = new InvoicePayment() { InvoiceNumber = inv, InvoiceAmount = amount};
+                        var ip = new InvoicePayment() { InvoiceNumber = inv, PaymentAmount = amount};
                         thisList.Add(ip);
                     }
                     catch (Exception e)
@@ -414,7 +417,7 @@ namespace PaymentProcessing
             if (trans.TypeUIAM == DetailType.Invoice)
             {
                 var thisList = new List<IPaymentInvoice>();
-                var ip = new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, InvoiceAmount = trans.Amount};
+                var ip = new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, PaymentAmount = trans.Amount};
                 thisList.Add(ip);
                 return MakePayment(trans, thisList);
             }
@@ -438,6 +441,7 @@ namespace PaymentProcessing
             }
             if (String.IsNullOrWhiteSpace(trans.AuditUser))
                 trans.AuditUser = _SedonaUser ?? "SedonaEFT";
+            trans.MerchantId = processor.ProcessorInfo.MerchantId;
 
             handler.Add(trans);
 
@@ -736,7 +740,7 @@ namespace PaymentProcessing
                     try
                     {
                         int inv = int.Parse(reference);
-                        var ip = new InvoicePayment() { InvoiceNumber = inv, InvoiceAmount = amount };
+                        var ip = new InvoicePayment() { InvoiceNumber = inv, PaymentAmount = amount };
                         thisList.Add(ip);
                     }
                     catch (Exception e)
@@ -763,7 +767,7 @@ namespace PaymentProcessing
             {
                 var thisList = new List<IPaymentInvoice>
                 {
-                    new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, InvoiceAmount = trans.Amount }
+                    new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, PaymentAmount = trans.Amount }
                 };
                 return CaptureTransaction(trans, thisList);
             }
@@ -795,6 +799,7 @@ namespace PaymentProcessing
                 }
                 if (String.IsNullOrWhiteSpace(trans.AuditUser))
                     trans.AuditUser = _SedonaUser ?? "SedonaEFT";
+                trans.MerchantId = processor.ProcessorInfo.MerchantId;
                 try
                 {
                     trans.TraceNumber = result.TransactionId;
@@ -939,6 +944,7 @@ namespace PaymentProcessing
                 }
                 if (String.IsNullOrWhiteSpace(trans.AuditUser))
                     trans.AuditUser = _SedonaUser ?? "SedonaEFT";
+                trans.MerchantId = processor.ProcessorInfo.MerchantId;
 
                 if (invoices.Count == 1) // single invoice sale
                 {

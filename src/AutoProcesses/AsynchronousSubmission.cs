@@ -25,6 +25,9 @@ namespace PaymentProcessing.AutoProcesses {
 		private MerchantInfo _Merchant;
 		private AsynchronousProcessor _Processor;
 		private TransactionHandler _TransactionHandler;
+		// The merchant's postings share the day's deposit batch, whose lock refuses a second poster,
+		// and often a customer, so they are made one at a time.
+		private readonly object _postingLock = new object();
 
 		public AsynchronousSubmission(ISedonaConnectionFactory db, MerchantInfo merchant) {
 			_Merchant = merchant;
@@ -220,7 +223,10 @@ namespace PaymentProcessing.AutoProcesses {
 
 				if (transaction.ReadyToPost) {
 					var posting = new PostPayments(transaction.UserCode, _db.ConnectionString, transaction.BranchCode, _Processor.ProcessorInfo.MerchantId, transaction.TransactionGroup, true, DateTime.Today.Date, "Posting EFT Payment");
-					var res = posting.DoPosting(transaction);
+					ProcessResult res;
+					lock (_postingLock) {
+						res = posting.DoPosting(transaction);
+					}
 
 					// A posting failure stores the transaction as ORPHANED even though the
 					// processor accepted it.

@@ -1164,7 +1164,7 @@ namespace PaymentProcessing.AutoProcesses
 				// The memo is prefixed to the newest deposit check for the new ACH id and cut to
 				// 50 characters after trimming. An existing memo may therefore be cut at the end.
 				using (var cmd = _db.CreateQuery("update AR_Deposit_Check set Memo = LEFT(LTRIM(RTRIM(@Memo + ISNULL(Memo, ''))), 50) where Deposit_Check_Id IN (" +
-					"SELECT TOP 1 Deposit_Check_Id FROM AR_Deposit WHERE ACH_Id = @achid ORDER BY Deposit_Check_Id DESC)"))
+					"SELECT TOP 1 Deposit_Check_Id FROM AR_Deposit_Check WHERE ACH_Id = @achid ORDER BY Deposit_Check_Id DESC)"))
 				{
 					cmd.AddParameter("Memo", disputeStatus + " Chargeback ");
 					cmd.AddParameter("achId", newAchId);

@@ -88,6 +88,7 @@ namespace PaymentProcessing.Controllers
         /// <param name="recheckDelay">Delay in milliseconds between recheck attempts.</param>
         public TransactionController(string connectionString, string userCode, int recheckDelay = 2000)
         {
+            _db = new SedonaConnectionFactory(connectionString);
             _connectionString = connectionString;
             _dataService = new TransactionDataService(connectionString);
 

@@ -3,7 +3,8 @@ using System.IO;
 
 namespace PaymentProcessing.Processors {
 	/// <summary>
-	/// A dispute document; File holds the document's content as base64 when it is made from a file.
+	/// A dispute document; File is the document's file name (the cache's Filename), from which an
+	/// upload reads the content.
 	/// </summary>
 	public class Document : IDocument {
 		public string DocumentId { get; set; }
@@ -19,12 +20,12 @@ namespace PaymentProcessing.Processors {
 		public string UserCode { get; set; }
 
 		/// <summary>
-		/// Reads the file; its name becomes the description until the caller gives another.
+		/// The file's name becomes the description until the caller gives another.
 		/// </summary>
 		public static Document MakeDocument(string filename) {
 			return new Document {
 				Description = Path.GetFileName(filename),
-				File = Convert.ToBase64String(System.IO.File.ReadAllBytes(filename))
+				File = filename
 			};
 		}
 	}

@@ -65,5 +65,10 @@ namespace PaymentProcessing.Processors {
 		/// The error met while talking to the processor, if any.
 		/// </summary>
 		public Exception Exception { get; set; }
+
+		/// <summary>
+		/// The record as the processor sent it, which the settlement run's log lines show.
+		/// </summary>
+		public override string ToString() => ResultObjectJson ?? TransactionId;
 	}
 }

@@ -59,6 +59,9 @@ namespace PaymentProcessing.Tests {
 
 		public void Dispose() {
 			Execute($"DROP DATABASE `{Name}`");
+			// Each database leaves idle pooled connections (this class's and the library's); across a whole run they
+			// would exceed the server's connection limit.
+			MySqlConnection.ClearAllPools();
 		}
 
 		private static string FindRoot() {

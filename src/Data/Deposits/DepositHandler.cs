@@ -93,8 +93,37 @@ namespace PaymentProcessing.Data.Deposits
             }
         }
 
+        /// <summary>
+        /// Reads the stored deposit with the item's id back into the item, its item count and
+        /// amount as the item's summary; an id with no deposit leaves the item as it is.
+        /// </summary>
         public void GetDetails(Deposit item)
         {
+            using (var connection = new SqlConnection(_ConnectionString))
+                using (var command = new SqlCommand("dbo.Deposit_Get", connection))
+                {
+                    command.CommandType = CommandType.StoredProcedure;
+                    command.CommandTimeout = 0;
+
+                    command.Parameters.AddWithValue("@deposit_id", item.Id);
+
+                    connection.Open();
+                    using (var reader = command.ExecuteReader(CommandBehavior.SingleRow))
+                    {
+                        if (reader.Read())
+                        {
+                            item.Description = reader.ReadString("Description");
+                            item.BankAccount = reader.ReadString("Bank_Account_Code");
+                            item.DepositDate = reader.ReadDate("Deposit_Date") ?? default;
+                            item.Reconciled = reader.GetYN("Reconciled");
+                            item.DespositSummary = new DepositSummary
+                            {
+                                Items = reader.ReadInt("Items") ?? 0,
+                                Amount = reader.ReadDecimal("Amount") ?? 0
+                            };
+                        }
+                    }
+                }
         }
 
         /// <summary>

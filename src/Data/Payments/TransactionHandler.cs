@@ -272,7 +272,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                     cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.CommandTimeout = 0;
                     cmd.Parameters.AddWithValue("@ach_id", achId);
-                    cmd.Parameters.AddWithValue("@response_type", responseType);
+                    cmd.Parameters.AddWithValue("@response_type", responseType.ToString());
                     cmd.Parameters.AddWithValue("@response_code", responseCode);
                     cmd.Parameters.AddWithValue("@readytopost", readyToPost.ToYN());
                     cmd.Parameters.AddWithValue("@authcode", authCode);
@@ -292,7 +292,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                     cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.CommandTimeout = 0;
                     cmd.Parameters.AddWithValue("@ach_id", achId);
-                    cmd.Parameters.AddWithValue("@response_type", responseType);
+                    cmd.Parameters.AddWithValue("@response_type", responseType.ToString());
                     cmd.Parameters.AddWithValue("@response_code", responseCode);
                     cmd.Parameters.AddWithValue("@readytopost", readyToPost.ToYN());
                     cmd.Parameters.AddWithValue("@authcode", authCode);
@@ -359,7 +359,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                     cmd.Parameters.AddWithValue("@customer_number", item.CustomerNumber);
                     cmd.Parameters.AddWithValue("@description", item.Description ?? string.Empty);
                     cmd.Parameters.AddWithValue("@credit_card", item.CreditCard.ToYN());
-                    cmd.Parameters.AddWithValue("@type_uaim", (char)item.TypeUIAM);
+                    cmd.Parameters.AddWithValue("@type_uaim", ((char)item.TypeUIAM).ToString());
                     cmd.Parameters.AddWithValue("@misc_account_code", item.MiscellaneousAccount ?? string.Empty);
                     cmd.Parameters.AddWithValue("@amount", item.Amount);
                     cmd.Parameters.AddWithValue("@submitted", item.Submitted.ToYN());

@@ -830,7 +830,7 @@ namespace PaymentProcessing.Data.Processors
                         cmd.CommandTimeout = 60;
                         cmd.Parameters.AddWithValue("@Trans_Reference", transReference);
                         cmd.Parameters.AddWithValue("@Trans_Update_Id", transUpdateId);
-                        cmd.Parameters.AddWithValue("@Process_Type", processType);
+                        cmd.Parameters.AddWithValue("@Process_Type", processType.ToString());
                         cmd.Parameters.AddWithValue("@Process_Date", processDate);
                         cmd.Parameters.AddWithValue("@Existing_Status", existingStatus.ToString());
                         cmd.Parameters.AddWithValue("@New_Status", newStatus.ToString());

@@ -224,16 +224,16 @@ namespace PaymentProcessing.Processors.Forte {
 		}
 
 		/// <summary>
-		/// Uploads the document (File holds its content as base64) to the dispute of its ReferenceId.
+		/// Uploads the document (the content of its File, as base64) to the dispute of its ReferenceId.
 		/// </summary>
 		public override void UploadDocument(Document document) {
 			var reply = Send(HttpMethod.Post, Url("documents"), new {
 				resource = "disputes",
 				resource_id = document.ReferenceId,
 				description = document.Description,
-				file_name = document.Description,
+				file_name = System.IO.Path.GetFileName(document.File),
 				entered_by = document.UserCode,
-				content = document.File
+				content = Convert.ToBase64String(System.IO.File.ReadAllBytes(document.File))
 			});
 
 			Ensure(reply, "document upload");
@@ -384,6 +384,8 @@ namespace PaymentProcessing.Processors.Forte {
 				AuthCode = (string)response?["authorization_code"],
 				Amount = (decimal?)json?["authorization_amount"] ?? 0m,
 				Method = json?["echeck"] != null ? PaymentType.Bank : PaymentType.CreditCard,
+				// A card payment that Forte answers with status "settled" was settled as it was approved.
+				ImmediateSettlement = json?["card"] != null && (string)json?["status"] == "settled",
 				ResultDate = (string)json?["received_date"],
 				ResultObjectJson = json?.ToString(Formatting.None)
 			};
