@@ -122,7 +122,7 @@ namespace Gateways {
 			}
 		}
 
-		public static string Now() => DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+		public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
 		/// <summary>The cents of an amount, e.g. 13 for 25.13; they pick the rules above.</summary>
 		public static int Cents(decimal amount) => (int)(Math.Abs(amount) * 100 % 100);
@@ -426,7 +426,7 @@ namespace Gateways {
 				["dispute_amount"] = disputeAmount,
 				["received_date"] = now,
 				["updated_date"] = now,
-				["due_date"] = DateTime.Today.AddDays(10).ToString("yyyy-MM-dd")
+				["due_date"] = DateTime.UtcNow.Date.AddDays(10).ToString("yyyy-MM-dd")
 			};
 			_disputes[(string)dispute["dispute_id"]] = dispute;
 			Settle(transaction, transaction["card"] != null ? "cc" : "echeck", "withdrawal", "R05", -disputeAmount);

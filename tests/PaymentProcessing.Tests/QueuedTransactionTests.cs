@@ -238,7 +238,7 @@ namespace PaymentProcessing.Tests {
 				Assert.False(new TransactionController(db.ConnectionString, User).SubmitTransaction(Handler(db).GetTransaction(achId)).HasProblems);
 
 				foreach (var info in AsyncAutoProcess.GetSettlementInfo(master.ConnectionString)) {
-					Assert.False(new TransactionSettlementProcessor(info.ConnectionFactory).SettleTransactions(info.MerchantInfo, new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Local }).HasProblems);
+					Assert.False(new TransactionSettlementProcessor(info.ConnectionFactory).SettleTransactions(info.MerchantInfo, new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Utc }).HasProblems);
 				}
 
 				Assert.Equal("SETTLED|Y", Row(db, achId, "Trans_Status, Posted"));

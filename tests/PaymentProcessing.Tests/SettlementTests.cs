@@ -49,7 +49,7 @@ namespace PaymentProcessing.Tests {
 				db.Execute(@"INSERT INTO SEFT_Reconciliation (PaymentCompanyId, TransactionStartTime, TransactionEndTime, Status, MerchantId, OrganizationId)
 					VALUES (@p0, NOW() - INTERVAL 10 DAY, NOW() - INTERVAL 9 DAY, 0, @p1, 'org_300001')", (int)ProcessorType.Forte, db.MerchantId);
 
-				Run(db, new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Local, MaximumRetrievalDays = 3, HourlyIncrement = 2 });
+				Run(db, new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Utc, MaximumRetrievalDays = 3, HourlyIncrement = 2 });
 
 				// The window of a run after a failure is cut to MaximumRetrievalDays plus the
 				// hourly increment, and the summary record keeps the cut window.
@@ -62,7 +62,7 @@ namespace PaymentProcessing.Tests {
 			using (var db = Seed.StandardCompany()) {
 				var client = new PaymentClient(db.ConnectionString, "tester");
 				var trans = client.MakePayment(AddBank(client), 26.00m, DetailType.UnappliedCash, null);
-				var behind = TimeZoneInfo.CreateCustomTimeZone("behind", TimeZoneInfo.Local.BaseUtcOffset - TimeSpan.FromHours(12), "behind", "behind");
+				var behind = TimeZoneInfo.CreateCustomTimeZone("behind", TimeZoneInfo.Utc.BaseUtcOffset - TimeSpan.FromHours(12), "behind", "behind");
 
 				Run(db, new ConfigOptions { TransactionTimeZone = behind });
 				var status = db.Scalar("SELECT Trans_Status FROM AR_ACH WHERE ACH_Id = @p0", trans.Id);
@@ -327,7 +327,7 @@ namespace PaymentProcessing.Tests {
 
 		private static ProcessResult Run(CompanyDatabase db, ConfigOptions options = null, string merchantId = null) {
 			var merchant = new MerchantHandler(db.ConnectionString).Fetch(merchantId ?? db.MerchantId);
-			return new TransactionSettlementProcessor(Factory(db)).SettleTransactions(merchant, options ?? new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Local });
+			return new TransactionSettlementProcessor(Factory(db)).SettleTransactions(merchant, options ?? new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Utc });
 		}
 	}
 }
