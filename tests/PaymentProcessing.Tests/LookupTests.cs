@@ -341,7 +341,8 @@ namespace PaymentProcessing.Tests {
 
 				Assert.Equal(2, handler.GetSettlementsByCustomer(Seed.Customer).Count);
 				Assert.Equal(2, handler.GetSettlementsByTrace("trace-1").Count);
-				Assert.Single(handler.GetSettlementsByAchId(8));
+				var byAch = handler.GetSettlementsByAchId(8).Single();
+				Assert.Equal("stl_3 trace-2", byAch.SettlementId + " " + byAch.TraceNumber);
 				Assert.Single(handler.GetSettlementsByToken("stl_2"));
 			}
 		}

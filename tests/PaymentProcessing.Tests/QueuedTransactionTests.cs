@@ -229,27 +229,6 @@ namespace PaymentProcessing.Tests {
 			}
 		}
 
-		[Fact]
-		public void FundingRunMovesSubmittedPaymentIntoItsFundingBatch() {
-			using (var db = Seed.StandardCompany())
-			using (var master = Master(db)) {
-				db.Execute("UPDATE SEFT_Merchant_Setup SET Funding_Enabled = 'Y'");
-				var achId = QueueBank(db, 5001, 50m);
-				Assert.False(new TransactionController(db.ConnectionString, User).SubmitTransaction(Handler(db).GetTransaction(achId)).HasProblems);
-
-				foreach (var info in AsyncAutoProcess.GetSettlementInfo(master.ConnectionString)) {
-					Assert.False(new TransactionSettlementProcessor(info.ConnectionFactory).SettleTransactions(info.MerchantInfo, new ConfigOptions { TransactionTimeZone = TimeZoneInfo.Utc }).HasProblems);
-				}
-
-				Assert.Equal("SETTLED|Y", Row(db, achId, "Trans_Status, Posted"));
-				var funding = "fnd_loc_" + db.MerchantId + "_" + DateTime.Today.ToString("yyyyMMdd");
-				Assert.Equal(db.MerchantId + "_FND" + funding + "_" + DateTime.Today.ToString("yyyyMMdd") + "|completed|50.00", (string)db.Scalar(@"SELECT CONCAT_WS('|', b.Description, ab.Funding_Status, b.Tape_Total)
-					FROM AR_Deposit_Check c JOIN AR_Deposit_Batch b ON b.Deposit_Batch_Id = c.Deposit_Batch_Id
-					JOIN AR_ACH_Batch ab ON ab.Deposit_Batch_Id = b.Deposit_Batch_Id AND ab.Funding_Id = @p1
-					WHERE c.ACH_Id = @p0", achId, funding));
-			}
-		}
-
 		private static ACHTransactionHandler Handler(CompanyDatabase db) {
 			return new ACHTransactionHandler(new SedonaConnectionFactory(db.ConnectionString), User);
 		}

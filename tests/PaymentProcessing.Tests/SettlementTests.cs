@@ -288,18 +288,6 @@ namespace PaymentProcessing.Tests {
 			}
 		}
 
-		[Fact]
-		public void SettlementHandlerListsTheSettlementRows() {
-			using (var db = Seed.StandardCompany()) {
-				db.Execute(@"INSERT INTO AR_ACH_Settlement (ACH_Id, Customer_Number, Trace_Number, Settlement_Id)
-					VALUES (5, 'C100', 'trn_1', 'stl_1'), (5, 'C100', 'trn_1', 'stl_2'), (6, 'C200', 'trn_2', 'stl_3')");
-				var handler = new SettlementHandler(db.ConnectionString);
-
-				Assert.Equal("2|2|1|1", string.Join("|", handler.GetSettlementsByCustomer("C100").Count, handler.GetSettlementsByTrace("trn_1").Count,
-					handler.GetSettlementsByAchId(6).Count, handler.GetSettlementsByToken("stl_2").Count));
-			}
-		}
-
 		private static BankPaymentInfo AddBank(PaymentClient client, string customer = Seed.Customer) {
 			return client.AddBank(customer, "Pat Payer", "000123456789", "021000021", BankAccountType.Checking);
 		}

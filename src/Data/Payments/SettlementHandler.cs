@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 
 using PaymentProcessing.Data;
+using PaymentProcessing.Extensions;
 using PaymentProcessing.Processors;
 
 namespace PaymentProcessing.Data.Payments
@@ -175,6 +176,20 @@ namespace PaymentProcessing.Data.Payments
 
         protected void Refresh(IDataRecord record, Settlement item)
         {
+            item.AchSettlementId = record.Get<int>("ACH_Settlement_Id");
+            item.AchId = record.Get<int>("ACH_Id");
+            item.MerchantId = record.Get<string>("Merchant_Id");
+            item.TraceNumber = record.Get<string>("Trace_Number");
+            item.ReferenceId = record.Get<string>("Reference_Id");
+            item.OrderNumber = record.Get<string>("Order_Number");
+            item.CustomerToken = record.Get<string>("Customer_Token");
+            item.PayMethodToken = record.Get<string>("Pay_Method_Token");
+            item.Posted = record.GetYN("Posted");
+            item.SettlementDate = record.Get<DateTime>("Settlement_Date");
+            item.SettlementAmount = record.Get<decimal>("Settlement_Amount");
+            item.SettlementResponse = record.Get<string>("Settlement_response");
+            item.SettlementId = record.Get<string>("Settlement_Id");
+            item.SettleBatchId = record.Get<string>("Settle_Batch_Id");
         }
 
         #endregion
