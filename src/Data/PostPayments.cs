@@ -2285,7 +2285,7 @@ namespace PaymentProcessing.Data
                 cmd.Parameters.AddWithValue("@income_account_code", detail.MiscellaneousAccount);
                 cmd.Parameters.AddWithValue("@amount", detail.Amount);
                 cmd.Parameters.AddWithValue("@category_code", detail.CategoryCode);
-                cmd.Parameters.AddWithValue("@reversed", detail.Reversed);
+                cmd.Parameters.AddWithValue("@reversed", detail.Reversed.ToString());
                 cmd.Parameters.AddWithValue("@usercode", detail.UserCode);
                 var prm = new SqlParameter(retId, System.Data.SqlDbType.Int);
                 prm.Direction = System.Data.ParameterDirection.Output;

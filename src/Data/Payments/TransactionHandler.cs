@@ -447,7 +447,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                     cmd.Parameters.AddWithValue("@customer_number", item.CustomerNumber);
                     cmd.Parameters.AddWithValue("@description", item.Description ?? string.Empty);
                     cmd.Parameters.AddWithValue("@credit_card", item.CreditCard.ToYN());
-                    cmd.Parameters.AddWithValue("@type_uaim", (char)item.TypeUIAM);
+                    cmd.Parameters.AddWithValue("@type_uaim", ((char)item.TypeUIAM).ToString());
                     cmd.Parameters.AddWithValue("@misc_account_code", item.MiscellaneousAccount);
                     cmd.Parameters.AddWithValue("@amount", item.Amount);
                     cmd.Parameters.AddWithValue("@submitted", item.Submitted.ToYN());
