@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -175,6 +176,11 @@ namespace PaymentProcessing.Processors {
 		protected (HttpStatusCode Status, JToken Json) Send(HttpMethod method, string url, object body = null) {
 			return SendAsync(method, url, body).GetAwaiter().GetResult();
 		}
+
+		/// <summary>
+		/// A time as the gateways' searches take it.
+		/// </summary>
+		protected static string Stamp(DateTime time) => time.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
 		protected static bool IsOk(HttpStatusCode status) => (int)status >= 200 && (int)status < 300;
 

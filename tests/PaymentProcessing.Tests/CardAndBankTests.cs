@@ -1,6 +1,4 @@
 using System;
-using System.Net.Http;
-using System.Text;
 using ComBase.SedonaOffice;
 using PaymentProcessing.AutoProcesses;
 using PaymentProcessing.Data.Processors;
@@ -141,13 +139,13 @@ namespace PaymentProcessing.Tests {
 				var card = new PaymentClient(db.ConnectionString).AddCreditCard(Seed.Customer, "Pat Payer", Visa, "12", "29", "123", "1 Main St", "62701");
 				var run = new CardUpdateProcessor(new SedonaConnectionFactory(db.ConnectionString));
 				var merchants = new MerchantHandler(db.ConnectionString);
-				Post("_events", "{\"type\":\"card_update\",\"paymethod_token\":\"" + card.Token + "\",\"expire_month\":\"03\",\"expire_year\":\"2032\"}");
+				Seed.GatewayEvent("{\"type\":\"card_update\",\"paymethod_token\":\"" + card.Token + "\",\"expire_month\":\"03\",\"expire_year\":\"2032\"}");
 
 				run.Run(merchants.Fetch(db.MerchantId));
 				var unsubscribed = Expiry(db, card.Id);
 				db.Execute("UPDATE SEFT_Merchant_Setup SET Card_Update_Service = 'Y'");
 				run.Run(merchants.Fetch(db.MerchantId));
-				Post("_events", "{\"type\":\"card_update\",\"paymethod_token\":\"" + card.Token + "\",\"expire_month\":\"04\",\"expire_year\":\"2033\"}");
+				Seed.GatewayEvent("{\"type\":\"card_update\",\"paymethod_token\":\"" + card.Token + "\",\"expire_month\":\"04\",\"expire_year\":\"2033\"}");
 				run.Run(merchants.Fetch(db.MerchantId));
 
 				Assert.Equal("12/29", unsubscribed);
@@ -181,12 +179,6 @@ namespace PaymentProcessing.Tests {
 
 		private static string Expiry(CompanyDatabase db, int cardId) {
 			return (string)db.Scalar("SELECT CONCAT(Expiration_Month, '/', Expiration_Year) FROM AR_Customer_CC WHERE Customer_CC_Id = @p0", cardId);
-		}
-
-		private static void Post(string resource, string json) {
-			using (var http = new HttpClient()) {
-				Assert.True(http.PostAsync("http://127.0.0.1:8089/" + resource, new StringContent(json, Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
-			}
 		}
 	}
 }

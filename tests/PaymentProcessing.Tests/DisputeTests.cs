@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using PaymentProcessing.Data.Processors;
 using PaymentProcessing.Models;
 using PaymentProcessing.Models.Processors;
@@ -27,7 +26,7 @@ namespace PaymentProcessing.Tests {
 					new object[] { dispute.AchId, dispute.CustomerNumber, dispute.TraceNumber, dispute.Amount, dispute.DueDate });
 				Assert.Empty(handler.GetDisputes(db.MerchantId, DisputeStatus.Won));
 
-				Event($"{{\"type\":\"dispute_status\",\"dispute_id\":\"{dispute.DisputeToken}\",\"status\":\"won\"}}");
+				Seed.GatewayEvent($"{{\"type\":\"dispute_status\",\"dispute_id\":\"{dispute.DisputeToken}\",\"status\":\"won\"}}");
 				handler.UpdateCache(db.MerchantId, new DateRange(DateTime.Today, DateTime.Today));
 				Assert.Equal(DisputeStatus.Won, handler.GetCustomerDisputes(Seed.Customer).Single().Status);
 				Assert.Equal(dispute.DisputeToken, handler.GetTransactionDisputes(achId).Single().DisputeToken);
@@ -44,7 +43,7 @@ namespace PaymentProcessing.Tests {
 				handler.UpdateCache(db.MerchantId);
 				db.Execute("UPDATE AR_ACH_Dispute SET Last_Updated = Last_Updated - INTERVAL 1 HOUR");
 				var cached = handler.GetDisputes(db.MerchantId).Single();
-				Event($"{{\"type\":\"dispute_status\",\"dispute_id\":\"{cached.DisputeToken}\",\"status\":\"reviewing\"}}");
+				Seed.GatewayEvent($"{{\"type\":\"dispute_status\",\"dispute_id\":\"{cached.DisputeToken}\",\"status\":\"reviewing\"}}");
 
 				var detail = handler.GetDetails(cached);
 
@@ -107,15 +106,8 @@ namespace PaymentProcessing.Tests {
 			var card = client.AddCreditCard(Seed.Customer, "Pat Payer", "4111111111111111", "12", "2030", "123", "1 Main St", "62701");
 			var payment = client.MakePayment(card, amount, DetailType.UnappliedCash, null);
 			trace = (string)db.Scalar("SELECT Trace_Number FROM AR_ACH WHERE ACH_Id = @p0", payment.Id);
-			Event($"{{\"type\":\"dispute\",\"transaction_id\":\"{trace}\"}}");
+			Seed.GatewayEvent($"{{\"type\":\"dispute\",\"transaction_id\":\"{trace}\"}}");
 			return payment.Id;
-		}
-
-		private static void Event(string json) {
-			using (var web = new WebClient()) {
-				web.Headers[HttpRequestHeader.ContentType] = "application/json";
-				web.UploadString("http://127.0.0.1:8089/_events", json);
-			}
 		}
 	}
 }

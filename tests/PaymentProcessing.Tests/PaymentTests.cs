@@ -8,7 +8,6 @@ using Xunit;
 
 namespace PaymentProcessing.Tests {
 	public class PaymentTests {
-		private const string IntegraPayCustomer = "C200";
 
 		[Fact]
 		public void PaysInvoiceWithStoredCardOfForteCustomer() {
@@ -29,13 +28,13 @@ namespace PaymentProcessing.Tests {
 		[Fact]
 		public void PaysSeveralInvoicesWithStoredBankOfIntegraPayCustomer() {
 			using (var db = Seed.StandardCompany()) {
-				AddIntegraPayCustomer(db);
+				Seed.AddIntegraPayBranch(db);
 				var client = new PaymentClient(db.ConnectionString, "tester");
-				var bank = client.AddBank(IntegraPayCustomer, "Pat Payer", "000123456789", "021000021", BankAccountType.Checking);
-				AddInvoice(db, IntegraPayCustomer, 6001, 100.00m);
-				AddInvoice(db, IntegraPayCustomer, 6002, 50.25m);
+				var bank = client.AddBank(Seed.IntegraPayCustomer, "Pat Payer", "000123456789", "021000021", BankAccountType.Checking);
+				AddInvoice(db, Seed.IntegraPayCustomer, 6001, 100.00m);
+				AddInvoice(db, Seed.IntegraPayCustomer, 6002, 50.25m);
 
-				var trans = client.MakePayment(new Transaction { PaymentInfo = bank, CustomerNumber = IntegraPayCustomer }, new List<IPaymentInvoice> {
+				var trans = client.MakePayment(new Transaction { PaymentInfo = bank, CustomerNumber = Seed.IntegraPayCustomer }, new List<IPaymentInvoice> {
 					new InvoicePayment { InvoiceNumber = 6001, PaymentAmount = 100.00m },
 					new InvoicePayment { InvoiceNumber = 6002, PaymentAmount = 50.25m }
 				});
@@ -108,13 +107,13 @@ namespace PaymentProcessing.Tests {
 		[Fact]
 		public void CapturesInvoicesOfIntegraPayCustomer() {
 			using (var db = Seed.StandardCompany()) {
-				AddIntegraPayCustomer(db);
+				Seed.AddIntegraPayBranch(db);
 				var client = new PaymentClient(db.ConnectionString, "tester");
-				var card = AddCard(client, IntegraPayCustomer);
-				AddInvoice(db, IntegraPayCustomer, 6003, 70.00m);
-				AddInvoice(db, IntegraPayCustomer, 6004, 30.00m);
+				var card = AddCard(client, Seed.IntegraPayCustomer);
+				AddInvoice(db, Seed.IntegraPayCustomer, 6003, 70.00m);
+				AddInvoice(db, Seed.IntegraPayCustomer, 6004, 30.00m);
 
-				var trans = client.CaptureTransaction(new Transaction { PaymentInfo = card, CustomerNumber = IntegraPayCustomer }, new List<IPaymentInvoice> {
+				var trans = client.CaptureTransaction(new Transaction { PaymentInfo = card, CustomerNumber = Seed.IntegraPayCustomer }, new List<IPaymentInvoice> {
 					new InvoicePayment { InvoiceNumber = 6003, PaymentAmount = 70.00m },
 					new InvoicePayment { InvoiceNumber = 6004, PaymentAmount = 30.00m }
 				});
@@ -193,19 +192,6 @@ namespace PaymentProcessing.Tests {
 			db.Execute(@"INSERT INTO AR_Invoice (Invoice_Number, Customer_Id, Customer_Bill_Id, Invoice_Date, Amount, Net_Due, Branch_Id)
 				SELECT @p0, c.Customer_Id, b.Customer_Bill_Id, CURDATE(), @p1, @p1, c.Branch_Id
 				FROM AR_Customer c JOIN AR_Customer_Bill b ON b.Customer_Id = c.Customer_Id WHERE c.Customer_Number = @p2", number, amount, customer);
-		}
-
-		/// <summary>
-		/// Branch EAST, whose merchant is an IntegraPay business, and its customer C200.
-		/// </summary>
-		private static void AddIntegraPayCustomer(CompanyDatabase db) {
-			db.Execute("INSERT INTO AR_Branch (Branch_Code, Description) VALUES ('EAST', 'East branch')");
-			db.Execute(@"INSERT INTO SEFT_Merchant_Setup (Provider_API, Merchant_Id, Merchant_Name, API_Login, API_Password, Branch_Code, CC_Payment_Method, ACH_Payment_Method)
-				VALUES ('INTEGRAPAY', @p0, 'IntegraPay test business', @p0, 'secure-key', 'EAST', 'CC', 'ACH')", "ip" + db.MerchantId);
-			db.Execute(@"INSERT INTO AR_Customer (Customer_Number, Customer_Name, Branch_Id)
-				SELECT @p0, 'East Customer', Branch_Id FROM AR_Branch WHERE Branch_Code = 'EAST'", IntegraPayCustomer);
-			db.Execute(@"INSERT INTO AR_Customer_Bill (Customer_Id, First_Name, Last_Name, Address_1, Is_Primary)
-				SELECT Customer_Id, 'Sam', 'Payer', '2 East St', 'Y' FROM AR_Customer WHERE Customer_Number = @p0", IntegraPayCustomer);
 		}
 
 		private static string Row(CompanyDatabase db, string sql, params object[] args) {

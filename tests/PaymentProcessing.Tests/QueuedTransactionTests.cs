@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using ComBase.SedonaOffice;
 using PaymentProcessing.AutoProcesses;
 using PaymentProcessing.Controllers;
@@ -127,7 +125,7 @@ namespace PaymentProcessing.Tests {
 		public void SubmissionRunSubmitsAndPostsEveryReadyTransactionOfEachMerchant() {
 			using (var db = Seed.StandardCompany())
 			using (var master = Master(db)) {
-				IntegraPayMerchant(db, false);
+				Seed.AddIntegraPayBranch(db);
 				var card = QueueCard(db, 5001, 100m);
 				var banks = new[] { QueueBank(db, 5002, 20m), QueueBank(db, 5003, 30m) };
 				var declined = QueueBank(db, 5004, 40.13m);
@@ -152,7 +150,7 @@ namespace PaymentProcessing.Tests {
 		public void SubmissionRunLeavesCompaniesAndMerchantsNotSetUpForIt() {
 			using (var db = Seed.StandardCompany())
 			using (var master = Master(db)) {
-				IntegraPayMerchant(db, true);
+				Seed.AddIntegraPayBranch(db, true);
 				var live = QueueBank(db, 5001, 20m);
 				var test = QueueBank(db, 6001, 30m, "C200");
 
@@ -208,15 +206,12 @@ namespace PaymentProcessing.Tests {
 		public void VoidedRunVoidsTransactionsThatTheGatewayVoided() {
 			using (var db = Seed.StandardCompany())
 			using (var master = Master(db)) {
-				IntegraPayMerchant(db, false);
+				Seed.AddIntegraPayBranch(db);
 				var achId = QueueBank(db, 6001, 60m, "C200");
 				new AsyncAutoProcess(master.ConnectionString).RunAllSubmissionJobsAsync().Wait();
 				Assert.Equal("APPROVED|Y", Row(db, achId, "Trans_Status, Posted"));
 				var reference = (string)db.Scalar("SELECT Trans_Reference FROM AR_ACH WHERE ACH_Id = @p0", achId);
-				using (var http = new HttpClient()) {
-					var content = new StringContent("{\"type\":\"void\",\"transaction_id\":\"" + reference + "\"}", Encoding.UTF8, "application/json");
-					Assert.True(http.PostAsync("http://127.0.0.1:8089/_events", content).Result.IsSuccessStatusCode);
-				}
+				Seed.GatewayEvent("{\"type\":\"void\",\"transaction_id\":\"" + reference + "\"}");
 
 				foreach (var info in AsyncAutoProcess.GetSettlementInfo(master.ConnectionString)) {
 					var f = info.ConnectionFactory;
@@ -252,16 +247,6 @@ namespace PaymentProcessing.Tests {
 			master.Execute("INSERT INTO Company (CompanyName, ComputerName, DataSource) VALUES ('Test company', 'localhost', @p0)", db.Name);
 			db.Execute("UPDATE SEFT_Application_Settings SET Automate_Submit_Trans = 1, Authorize_Live_Service = 1, Authorize_Company_Id = @p0", master.Scalar("SELECT Company_Id FROM Company"));
 			return master;
-		}
-
-		/// <summary>Branch EAST with an IntegraPay merchant and customer C200.</summary>
-		private static void IntegraPayMerchant(CompanyDatabase db, bool testService) {
-			var merchantId = "IP" + db.MerchantId;
-			db.Execute("INSERT INTO AR_Branch (Branch_Code, Description) VALUES ('EAST', 'East branch')");
-			db.Execute(@"INSERT INTO SEFT_Merchant_Setup (Provider_API, Merchant_Id, Merchant_Name, API_Login, API_Password, Branch_Code, CC_Payment_Method, ACH_Payment_Method, Test_Service)
-				VALUES ('INTEGRAPAY', @p0, 'IntegraPay test merchant', @p0, 'secret', 'EAST', 'CC', 'ACH', @p1)", merchantId, testService ? "Y" : "N");
-			db.Execute("INSERT INTO AR_Customer (Customer_Number, Customer_Name, Branch_Id) SELECT 'C200', 'East Customer', Branch_Id FROM AR_Branch WHERE Branch_Code = 'EAST'");
-			db.Execute("INSERT INTO AR_Customer_Bill (Customer_Id, First_Name, Last_Name, Address_1, Is_Primary) SELECT Customer_Id, 'Eve', 'East', '2 East St', 'Y' FROM AR_Customer WHERE Customer_Number = 'C200'");
 		}
 
 		/// <summary>Queues a card payment of a new invoice: the card stored at the gateway, then the READY record and its invoice.</summary>

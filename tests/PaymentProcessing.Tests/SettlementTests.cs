@@ -129,10 +129,10 @@ namespace PaymentProcessing.Tests {
 				var trans = client.MakePayment(AddBank(client), 50.00m, DetailType.UnappliedCash, null);
 				var reference = (string)db.Scalar("SELECT Trans_Reference FROM AR_ACH WHERE ACH_Id = @p0", trans.Id);
 				Run(db);
-				var dispute = Event("{\"type\":\"dispute\",\"transaction_id\":\"" + reference + "\"}");
+				var dispute = Seed.GatewayEvent("{\"type\":\"dispute\",\"transaction_id\":\"" + reference + "\"}");
 				var unfunded = Run(db);
 				var status = db.Scalar("SELECT Trans_Status FROM AR_ACH WHERE ACH_Id = @p0", trans.Id);
-				Event("{\"type\":\"dispute_status\",\"dispute_id\":\"" + Regex.Match(dispute, "\"dispute_id\":\\s*\"([^\"]+)\"").Groups[1].Value + "\",\"status\":\"won\"}");
+				Seed.GatewayEvent("{\"type\":\"dispute_status\",\"dispute_id\":\"" + Regex.Match(dispute, "\"dispute_id\":\\s*\"([^\"]+)\"").Groups[1].Value + "\",\"status\":\"won\"}");
 
 				var result = Run(db);
 
@@ -191,12 +191,7 @@ namespace PaymentProcessing.Tests {
 		[Fact]
 		public void IntegraPayRunAppliesAndAcknowledgesStatusChanges() {
 			using (var db = Seed.StandardCompany()) {
-				var business = "ip" + db.MerchantId;
-				db.Execute("INSERT INTO AR_Branch (Branch_Code, Description) VALUES ('EAST', 'East branch')");
-				db.Execute(@"INSERT INTO SEFT_Merchant_Setup (Provider_API, Merchant_Id, Merchant_Name, API_Login, API_Password, Branch_Code, CC_Payment_Method, ACH_Payment_Method)
-					VALUES ('INTEGRAPAY', @p0, 'IntegraPay test business', @p0, 'secure-key', 'EAST', 'CC', 'ACH')", business);
-				db.Execute("INSERT INTO AR_Customer (Customer_Number, Customer_Name, Branch_Id) SELECT 'C200', 'East Customer', Branch_Id FROM AR_Branch WHERE Branch_Code = 'EAST'");
-				db.Execute("INSERT INTO AR_Customer_Bill (Customer_Id, First_Name, Last_Name, Address_1, Is_Primary) SELECT Customer_Id, 'Sam', 'Payer', '2 East St', 'Y' FROM AR_Customer WHERE Customer_Number = 'C200'");
+				var business = Seed.AddIntegraPayBranch(db);
 				var client = new PaymentClient(db.ConnectionString, "tester");
 				var bank = AddBank(client, "C200");
 				var cleared = client.MakePayment(bank, 70.00m, DetailType.UnappliedCash, null);
@@ -299,13 +294,6 @@ namespace PaymentProcessing.Tests {
 			var ach = new ACHTransactionHandler(db.ConnectionString).GetTransaction(trans.Id);
 			Assert.Equal("", new PostRefunds("tester", db.ConnectionString, DateTime.Today).DoPosting(Seed.Customer, creditId, "9001", amount, refundedBefore, "4900", ach));
 			return trans.Id;
-		}
-
-		/// <summary>Something that happens at the gateway outside the program; the answer is the changed object.</summary>
-		private static string Event(string json) {
-			using (var web = new WebClient()) {
-				return web.UploadString(Gateway + "_events", json);
-			}
 		}
 
 		/// <summary>The company's connection factory as the service makes it from the master database's list.</summary>

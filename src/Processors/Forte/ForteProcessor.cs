@@ -278,8 +278,6 @@ namespace PaymentProcessing.Processors.Forte {
 
 		private static string Filter(string filter) => "?filter=" + Uri.EscapeDataString(filter) + "&page_size=1000";
 
-		private static string Stamp(DateTime time) => time.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-
 		private static string Day(DateTime time) => time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
 		/// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -12,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using PaymentProcessing.AutoProcesses;
 using PaymentProcessing.Extensions;
 using PaymentProcessing.Models.Payments;
+using PaymentProcessing.Models.Processors;
 using PaymentProcessing.Processors.Logging;
 
 namespace PaymentProcessing.Processors.IntegraPay {
@@ -77,7 +77,7 @@ namespace PaymentProcessing.Processors.IntegraPay {
 				Reference = Reference(transaction),
 				Amount = transaction.AuthorizationAmount,
 				Token = info.Token,
-				Type = transaction.Action == "credit" ? "REFUND" : "PAYMENT",
+				Type = transaction.Action == TransactionAction.CREDIT ? "REFUND" : "PAYMENT",
 				Audit = new IntegraPayAudit { Username = transaction.AuditUser }
 			}).ConfigureAwait(false);
 
@@ -189,8 +189,6 @@ namespace PaymentProcessing.Processors.IntegraPay {
 			var root = string.Format(Setting("IntegraPayRestUrl", "https://{0}rest.paymentsapi.io"), Prefix);
 			return root.TrimEnd('/') + "/businesses/" + ProcessorInfo.Login + "/" + resource;
 		}
-
-		private static string Stamp(DateTime time) => time.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
 
 		/// <summary>
 		/// The reference a payment goes under and comes back as TransactionId (the stored
