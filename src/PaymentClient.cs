@@ -920,6 +920,21 @@ namespace PaymentProcessing
 
             var processor = GetCustomerProcessor(trans.PaymentInfo.CustomerNumber) ?? throw new ArgumentException("Invalid CustomerNumber.");
 
+            if (invoices.Count == 1) // single invoice sale
+            {
+                trans.InvoiceNumber = invoices[0].InvoiceNumber;
+                trans.Amount = invoices[0].PaymentAmount;
+                if (trans.Description == null)
+                    trans.Description = String.Format("Invoice {0}", invoices[0].InvoiceNumber);
+            }
+            else  // multiple invoice sale
+            {
+                trans.InvoiceNumber = 0;
+                trans.Amount = invoices.Sum(i => i.PaymentAmount);
+                if (trans.Description == null)
+                    trans.Description = "Multiple Invoices";
+            }
+
             TransactionResult result;
             // The processor capture runs first. A failed capture throws its message before any
             // local record, lock or invoice row is written.
@@ -945,21 +960,6 @@ namespace PaymentProcessing
                 if (String.IsNullOrWhiteSpace(trans.AuditUser))
                     trans.AuditUser = _SedonaUser ?? "SedonaEFT";
                 trans.MerchantId = processor.ProcessorInfo.MerchantId;
-
-                if (invoices.Count == 1) // single invoice sale
-                {
-                    trans.InvoiceNumber = invoices[0].InvoiceNumber;
-                    trans.Amount = invoices[0].PaymentAmount;
-                    if (trans.Description == null)
-                        trans.Description = String.Format("Invoice {0}", invoices[0].InvoiceNumber);
-                }
-                else  // multiple invoice sale
-                {
-                    trans.InvoiceNumber = 0;
-                    trans.Amount = invoices.Sum(i => i.PaymentAmount);
-                    if (trans.Description == null)
-                        trans.Description = "Multiple Invoices";
-                }
 
                 try
                 {

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using Newtonsoft.Json.Linq;
 using PaymentProcessing.Models;
 using PaymentProcessing.Models.Payments;
 using PaymentProcessing.Processors;
@@ -107,7 +109,7 @@ namespace PaymentProcessing.Tests {
 		[Fact]
 		public void CapturesInvoicesOfIntegraPayCustomer() {
 			using (var db = Seed.StandardCompany()) {
-				Seed.AddIntegraPayBranch(db);
+				var business = Seed.AddIntegraPayBranch(db);
 				var client = new PaymentClient(db.ConnectionString, "tester");
 				var card = AddCard(client, Seed.IntegraPayCustomer);
 				AddInvoice(db, Seed.IntegraPayCustomer, 6003, 70.00m);
@@ -121,6 +123,10 @@ namespace PaymentProcessing.Tests {
 				Assert.Equal("100.00|Y|APPROVED|2", Row(db, @"SELECT CONCAT_WS('|', Amount, Posted, Trans_Status,
 					(SELECT COUNT(*) FROM AR_ACH_Invoice i WHERE i.ACH_Id = a.ACH_Id AND i.Deposit_Check_Detail_Id > 1)) FROM AR_ACH a WHERE ACH_Id = @p0", trans.Id));
 				Assert.Equal(0.00m, db.Scalar("SELECT SUM(Net_Due) FROM AR_Invoice WHERE Invoice_Number IN (6003, 6004)"));
+				using (var web = new WebClient()) {
+					var charged = JArray.Parse(web.DownloadString("http://127.0.0.1:8089/integrapay/businesses/" + business + "/transactions?status=S"));
+					Assert.Equal(100.00m, (decimal)Assert.Single(charged)["Amount"]);
+				}
 				Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM LockTable"));
 			}
 		}
