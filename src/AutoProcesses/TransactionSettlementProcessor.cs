@@ -441,7 +441,7 @@ namespace PaymentProcessing.AutoProcesses
 						// is checked differently from a debit.
 						if (settlement.IsSettled(ProcessorType.Forte, transaction.IsCredit.Equals("Y")))
 						{
-							DoNoStatusChange(settlement, transaction);
+							DoSettlement(settlement, transaction);
 						}
 						else if (settlement.IsSettledRefund(ProcessorType.Forte, false, transaction.IsCredit.Equals("Y")))
 						{

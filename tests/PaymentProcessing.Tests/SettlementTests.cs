@@ -189,6 +189,23 @@ namespace PaymentProcessing.Tests {
 		}
 
 		[Fact]
+		public void FundingTakesInCardPaymentThatSettledAtApproval() {
+			using (var db = Seed.StandardCompany()) {
+				var client = new PaymentClient(db.ConnectionString, "tester");
+				var card = client.AddCreditCard(Seed.Customer, "Pat Payer", "4111111111111111", "12", "2030", "123", "1 Main St", "62701");
+				var trans = client.MakePayment(card, 42.00m, DetailType.UnappliedCash, null);
+				db.Execute("UPDATE SEFT_Merchant_Setup SET Funding_Enabled = 'Y'");
+
+				var result = Run(db);
+
+				Assert.False(result.HasProblems, result.ToString());
+				Assert.Equal("S,F", db.Scalar("SELECT GROUP_CONCAT(Process_Type ORDER BY ACH_Update_Log_Id) FROM AR_ACH_Update_Log"));
+				Assert.Equal(42.00m, db.Scalar(@"SELECT d.Tape_Total FROM AR_Deposit_Check c JOIN AR_ACH_Batch b ON b.Deposit_Batch_Id = c.Deposit_Batch_Id
+					JOIN AR_Deposit_Batch d ON d.Deposit_Batch_Id = c.Deposit_Batch_Id WHERE c.ACH_Id = @p0 AND b.Funding_Id <> ''", trans.Id));
+			}
+		}
+
+		[Fact]
 		public void IntegraPayRunAppliesAndAcknowledgesStatusChanges() {
 			using (var db = Seed.StandardCompany()) {
 				var business = Seed.AddIntegraPayBranch(db);
