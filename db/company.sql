@@ -955,20 +955,22 @@ BEGIN
 	DECLARE v_order TEXT DEFAULT ' ORDER BY v.ACH_Id';
 	DECLARE v_limit TEXT DEFAULT '';
 
+	-- The values reach the statement as the variables it reads, not as its text.
+	SET @seft_branch = BranchID, @seft_hold = HoldDate, @seft_card = CreditCard, @seft_merchant = MerchantId, @seft_status = Status;
 	IF COALESCE(BranchID, 0) <> 0 THEN
-		SET v_where = CONCAT(v_where, ' AND v.Branch_Id = ', BranchID);
+		SET v_where = CONCAT(v_where, ' AND v.Branch_Id = @seft_branch');
 	END IF;
 	IF HoldDate IS NOT NULL AND HoldDate > '1900-01-01' THEN
-		SET v_where = CONCAT(v_where, ' AND v.Hold_Date <= ', QUOTE(HoldDate));
+		SET v_where = CONCAT(v_where, ' AND v.Hold_Date <= @seft_hold');
 	END IF;
 	IF COALESCE(CreditCard, '') <> '' THEN
-		SET v_where = CONCAT(v_where, ' AND v.Credit_Card = ', QUOTE(CreditCard));
+		SET v_where = CONCAT(v_where, ' AND v.Credit_Card = @seft_card');
 	END IF;
 	IF COALESCE(MerchantId, '') <> '' THEN
-		SET v_where = CONCAT(v_where, ' AND v.Merchant_Id = ', QUOTE(MerchantId));
+		SET v_where = CONCAT(v_where, ' AND v.Merchant_Id = @seft_merchant');
 	END IF;
 	IF COALESCE(Status, '') <> '' THEN
-		SET v_where = CONCAT(v_where, ' AND v.Trans_Status = ', QUOTE(Status));
+		SET v_where = CONCAT(v_where, ' AND v.Trans_Status = @seft_status');
 	END IF;
 	IF COALESCE(IncludeInactive, 'N') <> 'Y' THEN
 		SET v_where = CONCAT(v_where, ' AND v.Inactive <> ''Y''');

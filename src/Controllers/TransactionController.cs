@@ -453,7 +453,7 @@ namespace PaymentProcessing.Controllers
                                 {
                                     // The unknown response type is passed both as the response
                                     // type and as unknownResponseType, and the record is saved as
-                                    // Declined.
+                                    // Rejected.
                                     prob = _UpdateTransactionOnSubmissionResponse(transaction, processorTransaction.TransactionReference ?? "", TransactionStatus.Rejected, status, processorResult.ResponseCode ?? "",
                                         processorResult.Message ?? "", processorResult.AuthCode ?? "", true, null, status, null);
 

@@ -97,7 +97,7 @@ namespace PaymentProcessing.Tests {
 				foreach (var token in tokens) {
 					Assert.Throws<SedonaEftException>(() => processor.DeletePaymentInfo(new CreditCardInfo { Token = token }));
 				}
-				Assert.Equal(4L, db.Scalar("SELECT COUNT(*) FROM Edit_Log WHERE Edit_Type_AUD = 'D'"));
+				Assert.Equal("C100,C100,C100,C100", db.Scalar("SELECT GROUP_CONCAT(KeyData ORDER BY Edit_Log_Id) FROM Edit_Log WHERE Edit_Type_AUD = 'D'"));
 			}
 		}
 

@@ -348,6 +348,24 @@ namespace PaymentProcessing.Tests {
 		}
 
 		[Fact]
+		public void SettlementUpdateWritesTheItemsValuesToItsRow() {
+			using (var db = Seed.StandardCompany()) {
+				db.Execute("INSERT INTO AR_ACH_Settlement (ACH_Id, Customer_Number, Trace_Number, Settlement_Id) VALUES (7, @p0, 'trace-1', 'stl_1')", Seed.Customer);
+				db.Execute("INSERT INTO AR_ACH_Settlement (ACH_Id, Customer_Number, Trace_Number, Settlement_Id) VALUES (8, @p0, 'trace-2', 'stl_2')", Seed.Customer);
+				var handler = new SettlementHandler(db.ConnectionString);
+				var item = handler.GetSettlementsByToken("stl_2").Single();
+				item.Posted = true;
+				item.SettlementAmount = 19.05m;
+				item.SettlementResponse = "Funded";
+
+				handler.Update(item);
+
+				Assert.Equal("8|trace-2|Y|19.05|Funded,7|trace-1|N|0.00|", db.Scalar(@"SELECT GROUP_CONCAT(CONCAT_WS('|', ACH_Id, Trace_Number, Posted, Settlement_Amount, Settlement_response)
+					ORDER BY ACH_Settlement_Id DESC) FROM AR_ACH_Settlement"));
+			}
+		}
+
+		[Fact]
 		public void ErrorLogAndCollectionEventsAreWritten() {
 			using (var db = Seed.StandardCompany()) {
 				var log = new ErrorLog(db.ConnectionString);

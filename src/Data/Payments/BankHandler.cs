@@ -276,12 +276,10 @@ namespace PaymentProcessing.Data.Payments
                         cmd.Parameters.AddWithValue("@customer_bank_id", info.Id);
                         conn.Open();
                         cmd.ExecuteNonQuery();
-                        // Clear runs before LogEdit, so the log entry is built from the cleared
-                        // object; this is why the delete message leaves out the last four digits.
-                        info.Clear();
                     }
                 }
                 LogEdit(info, EditType.Delete);
+                info.Clear();
             }
         }
 

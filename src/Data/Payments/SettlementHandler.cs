@@ -196,6 +196,36 @@ namespace PaymentProcessing.Data.Payments
 
         public void Update(Settlement item)
         {
+            string query =
+                "UPDATE dbo.AR_ACH_Settlement SET ACH_Id = @ACH_Id, Merchant_Id = @Merchant_Id, Trace_Number = @Trace_Number,\n" +
+                "Reference_Id = @Reference_Id, Order_Number = @Order_Number, Customer_Token = @Customer_Token, Pay_Method_Token = @Pay_Method_Token,\n" +
+                "Posted = @Posted, Settlement_Date = @Settlement_Date, Settlement_Amount = @Settlement_Amount, Settlement_response = @Settlement_response,\n" +
+                "Settlement_Id = @Settlement_Id, Settle_Batch_Id = @Settle_Batch_Id\n" +
+                "WHERE ACH_Settlement_Id = @ACH_Settlement_Id";
+
+            using (SqlConnection conn = new SqlConnection(_ConnectionString))
+            using (SqlCommand cmd = new SqlCommand(query, conn))
+            {
+                cmd.CommandType = CommandType.Text;
+                cmd.CommandTimeout = 0;
+                cmd.Parameters.AddWithValue("@ACH_Id", item.AchId);
+                cmd.Parameters.AddWithValue("@Merchant_Id", item.MerchantId);
+                cmd.Parameters.AddWithValue("@Trace_Number", item.TraceNumber);
+                cmd.Parameters.AddWithValue("@Reference_Id", item.ReferenceId);
+                cmd.Parameters.AddWithValue("@Order_Number", item.OrderNumber);
+                cmd.Parameters.AddWithValue("@Customer_Token", item.CustomerToken);
+                cmd.Parameters.AddWithValue("@Pay_Method_Token", item.PayMethodToken);
+                cmd.Parameters.AddWithValue("@Posted", item.Posted.ToYN());
+                cmd.Parameters.AddWithValue("@Settlement_Date", item.SettlementDate);
+                cmd.Parameters.AddWithValue("@Settlement_Amount", item.SettlementAmount);
+                cmd.Parameters.AddWithValue("@Settlement_response", item.SettlementResponse);
+                cmd.Parameters.AddWithValue("@Settlement_Id", item.SettlementId);
+                cmd.Parameters.AddWithValue("@Settle_Batch_Id", item.SettleBatchId);
+                cmd.Parameters.AddWithValue("@ACH_Settlement_Id", item.AchSettlementId);
+
+                conn.Open();
+                cmd.ExecuteNonQuery();
+            }
         }
 
     }
