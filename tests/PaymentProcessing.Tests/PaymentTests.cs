@@ -124,7 +124,7 @@ namespace PaymentProcessing.Tests {
 					(SELECT COUNT(*) FROM AR_ACH_Invoice i WHERE i.ACH_Id = a.ACH_Id AND i.Deposit_Check_Detail_Id > 1)) FROM AR_ACH a WHERE ACH_Id = @p0", trans.Id));
 				Assert.Equal(0.00m, db.Scalar("SELECT SUM(Net_Due) FROM AR_Invoice WHERE Invoice_Number IN (6003, 6004)"));
 				using (var web = new WebClient()) {
-					var charged = JArray.Parse(web.DownloadString("http://127.0.0.1:8089/integrapay/businesses/" + business + "/transactions?status=S"));
+					var charged = JArray.Parse(web.DownloadString(Seed.Gateway + "integrapay/businesses/" + business + "/transactions?status=S"));
 					Assert.Equal(100.00m, (decimal)Assert.Single(charged)["Amount"]);
 				}
 				Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM LockTable"));

@@ -10,6 +10,8 @@ namespace PaymentProcessing.Tests {
 	public static class Seed {
 		public const string Customer = "C100";
 		public const string IntegraPayCustomer = "C200";
+		/// <summary>The gateway stand-in's address.</summary>
+		public const string Gateway = "http://127.0.0.1:8089/";
 
 		public static CompanyDatabase StandardCompany() {
 			var db = new CompanyDatabase();
@@ -51,7 +53,7 @@ namespace PaymentProcessing.Tests {
 		public static string GatewayEvent(string json) {
 			using (var web = new WebClient()) {
 				web.Headers[HttpRequestHeader.ContentType] = "application/json";
-				return web.UploadString("http://127.0.0.1:8089/_events", json);
+				return web.UploadString(Gateway + "_events", json);
 			}
 		}
 	}

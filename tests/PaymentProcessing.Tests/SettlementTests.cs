@@ -21,8 +21,6 @@ namespace PaymentProcessing.Tests {
 	/// with stored bank accounts, whose gateway settlements arrive after approval.
 	/// </summary>
 	public class SettlementTests {
-		private const string Gateway = "http://127.0.0.1:8089/";
-
 		[Fact]
 		public void ForteRunSettlesApprovedPaymentOnceAndRecordsTheRun() {
 			using (var db = Seed.StandardCompany()) {
@@ -222,7 +220,7 @@ namespace PaymentProcessing.Tests {
 				Assert.NotEqual(1, db.Scalar("SELECT ZDeposit_Check_Id FROM AR_ACH WHERE ACH_Id = @p0", rejected.Id));
 				Assert.Equal(1L, db.Scalar("SELECT COUNT(*) FROM SEFT_Reconciliation WHERE PaymentCompanyId = @p0 AND MerchantId = @p1 AND Status = 1", (int)ProcessorType.IntegraPay, business));
 				using (var web = new WebClient()) {
-					Assert.Equal("[]", web.DownloadString(Gateway + "integrapay/businesses/" + business + "/transactions/new"));
+					Assert.Equal("[]", web.DownloadString(Seed.Gateway + "integrapay/businesses/" + business + "/transactions/new"));
 				}
 			}
 		}
@@ -251,7 +249,7 @@ namespace PaymentProcessing.Tests {
 			using (var db = Seed.StandardCompany()) {
 				using (var web = new WebClient()) {
 					web.Headers[HttpRequestHeader.ContentType] = "application/json";
-					web.UploadString(Gateway + "forte/organizations/org_300001/locations/loc_" + db.MerchantId + "/transactions",
+					web.UploadString(Seed.Gateway + "forte/organizations/org_300001/locations/loc_" + db.MerchantId + "/transactions",
 						"{\"action\":\"sale\",\"authorization_amount\":12.00,\"echeck\":{\"account_holder\":\"Walk In\",\"account_number\":\"000555\",\"routing_number\":\"021000021\"}}");
 				}
 
