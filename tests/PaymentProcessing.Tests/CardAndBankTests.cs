@@ -27,7 +27,7 @@ namespace PaymentProcessing.Tests {
 				client.AddCreditCard(info);
 
 				Assert.StartsWith("mth_", byNumber.Token);
-				Assert.Equal(3L, db.Scalar("SELECT COUNT(*) FROM AR_Customer_CC WHERE Card_Number = '' AND Customer_Id = (SELECT Customer_Id FROM AR_Customer WHERE Customer_Number = @p0)", Seed.Customer));
+				Assert.Equal(3L, db.Scalar("SELECT COUNT(*) FROM AR_Customer_CC WHERE Card_Number = '' AND Security_Code = '' AND Customer_Id = (SELECT Customer_Id FROM AR_Customer WHERE Customer_Number = @p0)", Seed.Customer));
 				Assert.Equal("VISA 1111 " + byNumber.Token, db.Scalar("SELECT CONCAT(Card_Type, ' ', Last_Four_Digits, ' ', ACH_Direct_Token) FROM AR_Customer_CC WHERE Customer_CC_Id = @p0", byNumber.Id));
 				Assert.Equal("VISA 4242 mth_given", db.Scalar("SELECT CONCAT(Card_Type, ' ', Last_Four_Digits, ' ', ACH_Direct_Token) FROM AR_Customer_CC WHERE Customer_CC_Id = @p0", byToken.Id));
 				Assert.Equal("MAST 4444 " + info.Token, db.Scalar("SELECT CONCAT(Card_Type, ' ', Last_Four_Digits, ' ', ACH_Direct_Token) FROM AR_Customer_CC WHERE Customer_CC_Id = @p0", info.Id));
@@ -143,7 +143,7 @@ namespace PaymentProcessing.Tests {
 
 				run.Run(merchants.Fetch(db.MerchantId));
 				var unsubscribed = Expiry(db, card.Id);
-				db.Execute("UPDATE SEFT_Merchant_Setup SET Card_Update_Service = 'Y'");
+				db.Execute("UPDATE SEFT_Merchant_Setup SET Card_Update_Service = 'Y', PCI_Compliant = ''");
 				run.Run(merchants.Fetch(db.MerchantId));
 				Seed.GatewayEvent("{\"type\":\"card_update\",\"paymethod_token\":\"" + card.Token + "\",\"expire_month\":\"04\",\"expire_year\":\"2033\"}");
 				run.Run(merchants.Fetch(db.MerchantId));

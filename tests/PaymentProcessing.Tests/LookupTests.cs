@@ -176,6 +176,24 @@ namespace PaymentProcessing.Tests {
 		}
 
 		[Fact]
+		public void BankTransactionIsUpdatedNewAndAfterFetchKeepingItsBank() {
+			using (var db = Seed.StandardCompany()) {
+				db.Execute("INSERT INTO AR_Bank (Code, Description, Routing_Number) VALUES ('FIRST', 'First bank', '021000021')");
+				var handler = new TransactionHandler(db.ConnectionString);
+				var trans = new Transaction { CustomerNumber = Seed.Customer, TypeUIAM = DetailType.UnappliedCash, Amount = 25.00m, BatchOrLive = "L",
+					PaymentInfo = new BankPaymentInfo { BankCode = "FIRST", AccountName = "Pat Payer", SavingsOrChecking = "C", Token = "mth_bank" } };
+				handler.Add(trans);
+
+				handler.Update(trans);
+				var fetched = handler.Fetch(trans.Id);
+				handler.Update(fetched);
+
+				Assert.Equal("FIRST", ((BankPaymentInfo)fetched.PaymentInfo).BankCode);
+				Assert.Equal("FIRST", db.Scalar("SELECT b.Code FROM AR_ACH a JOIN AR_Bank b ON b.Bank_Id = a.Bank_Id WHERE a.ACH_Id = @p0", trans.Id));
+			}
+		}
+
+		[Fact]
 		public void TransactionListFiltersPagesAndTotals() {
 			using (var db = Seed.StandardCompany()) {
 				db.Execute("INSERT INTO AR_Payment_Method (Payment_Method_Code, Description) VALUES ('CC', 'Credit card')");

@@ -20,7 +20,7 @@ namespace PaymentProcessing.Tests {
 
 				var trans = client.MakePayment(card, new List<IPaymentInvoice> { new InvoicePayment { InvoiceNumber = 5001, PaymentAmount = 120.00m } });
 
-				Assert.Equal("I|120.00|A|A01|Y|SETTLED", Row(db, "SELECT CONCAT_WS('|', Type_UAIM, Amount, Response_Type, Response_Code, Posted, Trans_Status) FROM AR_ACH WHERE ACH_Id = @p0", trans.Id));
+				Assert.Equal("I|120.00|A|A01|Y|SETTLED|", Row(db, "SELECT CONCAT_WS('|', Type_UAIM, Amount, Response_Type, Response_Code, Posted, Trans_Status, Security_Code) FROM AR_ACH WHERE ACH_Id = @p0", trans.Id));
 				Assert.Equal("120.00|120.00|1", Row(db, @"SELECT CONCAT_WS('|', c.Amount, b.Tape_Total, (SELECT COUNT(*) FROM AR_Deposit_Check_Detail d WHERE d.Deposit_Check_Id = c.Deposit_Check_Id))
 					FROM AR_ACH a JOIN AR_Deposit_Check c ON c.Deposit_Check_Id = a.Deposit_Check_Id JOIN AR_Deposit_Batch b ON b.Deposit_Batch_Id = c.Deposit_Batch_Id WHERE a.ACH_Id = @p0", trans.Id));
 				Assert.Equal("120.00|0.00|N", Row(db, "SELECT CONCAT_WS('|', Payment, Net_Due, Has_Pending_EFT) FROM AR_Invoice WHERE Invoice_Number = 5001"));

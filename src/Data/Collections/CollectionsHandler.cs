@@ -24,9 +24,9 @@ namespace PaymentProcessing.Data.Collections
         /// </summary>
         public int Add(CollectionEvent item, SqlConnection conn = null, SqlTransaction transaction = null)
         {
-            // A connection created here is closed only on success; if ExecuteNonQuery throws it is
-            // not disposed.
+            // A connection created here is disposed on leaving, also when ExecuteNonQuery throws.
             SqlConnection _db = (conn == null) ? new SqlConnection(_ConnectionString) : conn;
+            using ((conn == null) ? _db : null)
             using (SqlCommand cmd = new SqlCommand("dbo.Collection_Event_ADD", _db))
             {
                 // A transaction must belong to the passed connection for the insert to join it.

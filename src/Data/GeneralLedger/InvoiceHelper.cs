@@ -196,7 +196,7 @@ namespace PaymentProcessing.Data.GeneralLedger
                     command.Parameters.AddWithValue("@adv_dep", i.AdvanceDeposit);
                     command.Parameters.AddWithValue("@po_number", i.PoNumber);
                     command.Parameters.AddWithValue("@salesperson", i.SalespersonCode);
-                    command.Parameters.AddWithValue("@department", "");
+                    command.Parameters.AddWithValue("@department", i.DepartmentCode ?? "");
                     command.Parameters.AddWithValue("@job_code", i.JobCode);
                     command.Parameters.AddWithValue("@inv_desc_code", i.InvoiceDescriptionCode);
                     command.Parameters.AddWithValue("@svc_start_date", i.ServiceStartDate);

@@ -110,8 +110,8 @@ namespace PaymentProcessing.Data.Payments
                     cmd.CommandTimeout = 0;
                     cmd.Parameters.AddWithValue("@Customer_Bank_Id", item.Id);
                     conn.Open();
-                    // Any error while reading is swallowed, so a failed refresh leaves the item
-                    // partly filled or unchanged with no sign to the caller.
+                    // An error while reading reaches the caller, so a failed refresh never passes
+                    // for a load.
                     try
                     {
                         using (IDataReader reader = cmd.ExecuteReader(CommandBehavior.SingleRow))
@@ -149,7 +149,7 @@ namespace PaymentProcessing.Data.Payments
                     }
                     catch
                     {
-                        ;
+                        throw;
                     }
                 }
             }
@@ -290,8 +290,8 @@ namespace PaymentProcessing.Data.Payments
                 return;
             }
             // The account is loaded first so Delete(BankPaymentInfo) has an id to remove and a
-            // customer number for the log. If the load fails, the object still holds bankId, so
-            // the delete is still attempted.
+            // customer number for the log. If the load fails, its error reaches the caller and
+            // nothing is deleted.
             var info = Fetch(bankId);
             Delete(info);
         }

@@ -217,7 +217,8 @@ namespace PaymentProcessing.Data.Payments
                 cmd.Parameters.AddWithValue("@payment_method", item.PaymentMethod);
                 cmd.Parameters.AddWithValue("@customer_address", item.Address);
                 cmd.Parameters.AddWithValue("@customer_postalcode", item.PostalCode);
-                cmd.Parameters.AddWithValue("@security_code", item.SecurityCode ?? string.Empty);
+                // The card's security code is never stored.
+                cmd.Parameters.AddWithValue("@security_code", string.Empty);
                 cmd.Parameters.AddWithValue("@auto_process", item.UseForAutoProcess.ToYN());
                 cmd.Parameters.AddWithValue("@auto_day", item.AutoProcessDay);
                 cmd.Parameters.AddWithValue("@last_four", item.LastFourDigits);
@@ -268,7 +269,7 @@ namespace PaymentProcessing.Data.Payments
                 cmd.Parameters.AddWithValue("@payment_method", item.PaymentMethod);
                 cmd.Parameters.AddWithValue("@customer_address", item.Address);
                 cmd.Parameters.AddWithValue("@customer_postalcode", item.PostalCode);
-                cmd.Parameters.AddWithValue("@security_code", item.SecurityCode);
+                cmd.Parameters.AddWithValue("@security_code", string.Empty);
                 cmd.Parameters.AddWithValue("@auto_process", item.UseForAutoProcess.ToYN());
                 cmd.Parameters.AddWithValue("@auto_day", item.AutoProcessDay);
                 cmd.Parameters.AddWithValue("@last_four", item.LastFourDigits);

@@ -98,7 +98,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
         }
 
         /// <summary>
-        /// Ordinals match SQL_FIELD_LIST. Columns 2, 7, 9, 56 and 57 are selected but not read
+        /// Ordinals match SQL_FIELD_LIST. Columns 2, 7, 9, 38, 56 and 57 are selected but not read
         /// here. Column 4 (Credit_Card) decides whether PaymentInfo becomes a CreditCardInfo or a
         /// BankPaymentInfo, and only that type's columns are copied.
         /// </summary>
@@ -137,7 +137,6 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                 info.AccountName = record.GetString(27);
                 info.SavingsOrChecking = record.GetString(28);
                 info.PaymentMethod = record.GetString(35);
-                info.BankCode = record.GetString(38);
                 info.Token = record.GetString(48);
                 item.PaymentInfo = info;
             } else {
@@ -392,7 +391,8 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                         cmd.Parameters.AddWithValue("@expiration_month", info.ExpirationMonth);
                         cmd.Parameters.AddWithValue("@expiration_year", info.ExpirationYear);
                         cmd.Parameters.AddWithValue("@name_on_Card", info.AccountName);
-                        cmd.Parameters.AddWithValue("@security_code", info.SecurityCode ?? string.Empty);
+                        // The card's security code is never stored.
+                        cmd.Parameters.AddWithValue("@security_code", string.Empty);
                         cmd.Parameters.AddWithValue("@payment_method", info.PaymentMethod ?? string.Empty);
                         cmd.Parameters.AddWithValue("@customer_address", info.Address ?? string.Empty);
                         cmd.Parameters.AddWithValue("@customer_postal", info.PostalCode ?? string.Empty);
@@ -476,7 +476,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                         cmd.Parameters.AddWithValue("@expiration_month", info.ExpirationMonth);
                         cmd.Parameters.AddWithValue("@expiration_year", info.ExpirationYear);
                         cmd.Parameters.AddWithValue("@name_on_Card", info.AccountName);
-                        cmd.Parameters.AddWithValue("@security_code", info.SecurityCode);
+                        cmd.Parameters.AddWithValue("@security_code", string.Empty);
                         cmd.Parameters.AddWithValue("@payment_method", info.PaymentMethod);
                         cmd.Parameters.AddWithValue("@customer_address", info.Address);
                         cmd.Parameters.AddWithValue("@customer_postal", info.PostalCode);
@@ -508,7 +508,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
                     cmd.Parameters.AddWithValue("@avs_response", item.AvsResponse);
                     cmd.Parameters.AddWithValue("@second_response_code", item.SecondResponse?.Code ?? string.Empty);
                     cmd.Parameters.AddWithValue("@second_response_type", item.SecondResponse?.Type ?? string.Empty);
-                    cmd.Parameters.AddWithValue("@second_response_date", item.SecondResponse.Date);
+                    cmd.Parameters.AddWithValue("@second_response_date", item.SecondResponse?.Date ?? BaseExtensions.OAZeroDate);
                     cmd.Parameters.AddWithValue("@ach_direct_token", item.PaymentInfo.Token);
                     cmd.Parameters.AddWithValue("@merchant_id", item.MerchantId);
                     cmd.Parameters.AddWithValue("@jobNumber", item.JobNumber ?? string.Empty);

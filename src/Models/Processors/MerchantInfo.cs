@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using PaymentProcessing.Data;
 using PaymentProcessing.Extensions;
 
@@ -96,14 +97,14 @@ namespace PaymentProcessing.Models.Processors
                 Options = dr["Options"].ToString(),
                 OrganizationId = dr["Organization_Id"].ToString(),
                 PCIAPILoginId = dr["PCI_APILoginId"].ToString(),
-                PCICompliant = dr["PCI_Compliant"].ToString()[0],
+                PCICompliant = dr["PCI_Compliant"].ToString().FirstOrDefault(),
                 PCISecureKey = dr["PCI_SecureKey"].ToString(),
                 ProviderName = dr["Provider_API"].ToString(),
                 SecureKey = dr["API_Password"].ToString(),
                 SendBranch = dr["Send_Branch"].ToString().Equals("Y"),
                 TestService = dr["Test_Service"].ToString().Equals("Y"),
                 TransmitterId = dr["Transmit_Id"].ToString(),
-                UpdateServiceLastRun = (DateTime)dr["Update_Service_Last_Run"],
+                UpdateServiceLastRun = dr["Update_Service_Last_Run"] as DateTime? ?? BaseExtensions.OAZeroDate,
             };
         }
     }
