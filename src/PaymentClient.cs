@@ -872,6 +872,7 @@ namespace PaymentProcessing
                         if (posted.HasProblems)
                         {
                             handler.ReleaseLock(lockTable.LockTableId);
+                            isLocked = false;
                             LogPostingProblems(posted, "DoPosting error in CaptureTransaction");
                             throw BuildPostingException(posted);
                         }
@@ -1026,6 +1027,7 @@ namespace PaymentProcessing
                     if (posted.HasProblems)
                     {
                         handler.ReleaseLock(lockTable.LockTableId);
+                        isLocked = false;
                         LogPostingProblems(posted, "DoPosting error in CaptureTransaction with invoice list");
                         throw BuildPostingException(posted);
                     }

@@ -174,8 +174,8 @@ namespace PaymentProcessing.AutoProcesses {
 				transaction.ReadyToPost = response.IsSuccess;
 				transaction.AuthorizationCode = response.AuthCode;
 
-				// Immediate settlement overrides APPROVED or REFUNDED, and also a REJECTED status.
-				if (response.ImmediateSettlement) {
+				// Immediate settlement overrides APPROVED or REFUNDED; a REJECTED status stays.
+				if (response.IsSuccess && response.ImmediateSettlement) {
 					transaction.TransStatus = "SETTLED";
 					transaction.SubmittedDate = DateTime.Today.Date;
 				}

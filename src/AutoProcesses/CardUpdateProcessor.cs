@@ -36,9 +36,9 @@ namespace PaymentProcessing.AutoProcesses {
 						creditCardHandler.Update(updatedCard);
 					}
 
-					// Stamped with the current time, not today's date, so a second run on the same
-					// day is skipped.
-					merchantInfo.UpdateServiceLastRun = DateTime.Now;
+					// Stamped with today's date, where this run's updates end, so the next run starts
+					// there and a second run on the same day is skipped.
+					merchantInfo.UpdateServiceLastRun = DateTime.Today;
 					merchantHandler.Update(merchantInfo);
 				}
 			} catch (Exception ex) {

@@ -32,7 +32,7 @@ namespace PaymentProcessing.AutoProcesses {
 					string customerCode = null;
 
 					// Loops until no unlinked customer remains; a customer that fails to tokenize
-					// may be returned again and keep the loop running.
+					// would be returned again, so its failure ends the run.
 					do {
 						customerCode = customerBillingHandler.GetUnlinkedCustomer(processor.ProcessorInfo.MerchantId, processor.CustomerTokenScope);
 						if (customerCode == null) {
@@ -51,6 +51,8 @@ namespace PaymentProcessing.AutoProcesses {
 							foreach (string paymentToken in paymentTokens) {
 								processor.LinkCustomerAccount(paymethodToken, paymentToken);
 							}
+						} else {
+							throw new SedonaEftException(customerResult.Message);
 						}
 					} while (customerCode != null);
 				}

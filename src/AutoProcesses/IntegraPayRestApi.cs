@@ -77,9 +77,9 @@ namespace PaymentProcessing.AutoProcesses {
 			var uri = String.Format(StatusChangeCallFormat, _prefix, _processor.ProcessorInfo.Login);
 
 			try {
-				// The post is started but never awaited, so failures are not observed by this
-				// catch.
-				var response = _client.PostAsJsonAsync(uri, acknowledgement);
+				// Blocks on the post with .Result, so it completes before the run goes on; any
+				// exception is swallowed below.
+				var response = _client.PostAsJsonAsync(uri, acknowledgement).Result;
 			} catch (Exception) {
 			}
 		}

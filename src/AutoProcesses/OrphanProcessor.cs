@@ -66,7 +66,7 @@ namespace PaymentProcessing.AutoProcesses
         public void ProcessOrphans(string merchantId, ConfigOptions configOptions = null)
         {
             var orphanedTransactions = GetOrphanedTransactions(merchantId);
-            ProcessOrphans(orphanedTransactions, configOptions);
+            ProcessOrphans(orphanedTransactions, configOptions ?? new ConfigOptions());
         }
 
         public void ProcessOrphans(MerchantInfo info, ConfigOptions configOptions)

@@ -260,17 +260,18 @@ namespace PaymentProcessing.Controllers
 
                             // Sage is searched by AchId because _GetProcessorTransaction sends
                             // AchId as the Sage ReferenceId. Forte is searched by the gateway
-                            // TransactionId from the first response.
+                            // TransactionId of the first response (or of a found recheck), kept in
+                            // _result.
                             var uniqueId = type == ProcessorType.Sage
                                     ? transaction.AchId.ToString()
-                                    : processorResult.TransactionId;
+                                    : _result.TransactionResult.TransactionId;
 
                             processorResult = processor.SearchTransactionsById(uniqueId);
 
                             // A ReferenceId of "-1" or "0" means the gateway did not find the
-                            // transaction. That result is not copied into _result, but
-                            // processorResult is still replaced, so the loop condition tests the
-                            // latest response.
+                            // transaction. That result is not copied into _result, so a later
+                            // recheck still searches by the id found before, but processorResult
+                            // is still replaced, so the loop condition tests the latest response.
                             if (processorResult.ReferenceId != "-1" && processorResult.ReferenceId != "0")
                             {
                                 _result.TransactionResult = processorResult;

@@ -199,6 +199,14 @@ namespace PaymentProcessing.Tests {
 				Assert.Equal("0.00|Y", Invoice(db, 5002));
 				Assert.Equal("READY|N", Row(db, lost, "Trans_Status, Submitted"));
 				Assert.Equal(0L, db.Scalar("SELECT COUNT(*) FROM LockTable"));
+
+				// Given the merchant id alone, the run takes the default options.
+				var older = QueueCard(db, 5004, 20m);
+				data.UpdateTransactionPreSubmission(older, DateTime.Today.AddDays(-20));
+				db.Execute("UPDATE AR_ACH SET Entered_Date = @p0 WHERE ACH_Id = @p1", DateTime.Today.AddDays(-20), older);
+				var factory = AsyncAutoProcess.GetSettlementInfo(master.ConnectionString).Single().ConnectionFactory;
+				new OrphanProcessor(factory.CompanyId, factory.CompanyName, factory.ConnectionStringServer, factory.ConnectionStringDatabase, factory.DocumentServerName).ProcessOrphans(db.MerchantId);
+				Assert.Equal("VOIDED|Y", Row(db, older, "Trans_Status, Voided"));
 			}
 		}
 
