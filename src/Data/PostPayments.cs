@@ -610,9 +610,8 @@ namespace PaymentProcessing.Data
                     SEFTLogger.Write(message);
                     newPaymentApplicationId = _UnappliedCashAdd(_newDepositCheckId, _customerNumber, DateTime.Today, -paymentApplication.Amount, true);
                     _SetReversedOnPaymentApplication(DetailType.UnappliedCash, newPaymentApplicationId);
-                    // _newDepositCheckDetailId belongs to the line that started the reversal. When
-                    // this method recurses, each nested level points that same line at its own new
-                    // record, and the deepest level wins.
+                    // _newDepositCheckDetailId belongs to the line that started the reversal; only
+                    // the outermost level points it at its new record (see below the switch).
                     _UpdateDepositCheckDetail(_newDepositCheckDetailId, newPaymentApplicationId, paymentApplication.DetailType);
                     paymentApplicationDetails = _GetPaymentApplicationDetails(DetailType.UnappliedCash, paymentApplication.Id);
                     break;
@@ -628,6 +627,8 @@ namespace PaymentProcessing.Data
                 // Other types have no detail table, so nothing is unwound.
                 default: return;
             }
+            // Nested levels have no reversal detail line of their own, so they update no line.
+            _newDepositCheckDetailId = 0;
             foreach (var paDetail in paymentApplicationDetails)
             {
                 bool postPeriodIsOpen;
@@ -652,8 +653,6 @@ namespace PaymentProcessing.Data
                         message = string.Format(Properties.Resources.PostPaymentsInvoiceClosedPeriodNew, paDetail.InvoiceNumber, paDetail.Amount);
                         _logger.Write(message);
                         SEFTLogger.Write(message);
-                        // _CreateInvoice returns 0 when the insert fails. The offset detail below
-                        // would then point at invoice id 0.
                         invoiceId = _CreateInvoice(paymentApplication, paDetail.Amount, paDetail.InvoiceNumber);
                         break;
                     case "M":
@@ -1082,9 +1081,6 @@ namespace PaymentProcessing.Data
                 result = new ProcessProblemItem() { Problem = ProcessProblem.PostPaymentsException, Message = "_PostTransaction: Customer number '" + transaction.CustomerNumber + "' - " + string.Format("Error posting payment for deposit check Id {0}, ACH Id {1}", depositCheck.Id, transaction.AchId), Exception = e};
                 return result;
             }
-            // Posted is set before aging and Finish(). If either of those fails, the caller rolls
-            // back although the flag already says posted.
-            transaction.Posted = true;
             // An aging failure fails the whole posting, unlike in ReversePosting.
             result = _CustomerAge(transaction.CustomerNumber);
             if (result.Problem != ProcessProblem.None)
@@ -1128,6 +1124,8 @@ namespace PaymentProcessing.Data
                 result = new ProcessProblemItem() { Problem = ProcessProblem.PostPaymentsException, Message = "_PostTransaction: Customer number '" + transaction.CustomerNumber + "' - " + string.Format("Error in Posting_End for deposit check Id {0}, ACH Id {1}", depositCheck.Id, transaction.AchId), Exception = e};
                 return result;
             }
+            // Posted is set only once every step has succeeded.
+            transaction.Posted = true;
             return new ProcessProblemItem() { Problem = ProcessProblem.None };
         }
 
@@ -1229,6 +1227,7 @@ namespace PaymentProcessing.Data
                     }
                     catch (Exception e)
                     {
+                        if (lockAcquired) { _TransactionHandler.ReleaseLock(lockResult.LockTableId); }
                         return new ProcessProblemItem() { Problem = ProcessProblem.GeneralFailure, Message = string.Format("_PostFundingTransaction: Error updating deposit batch {0}", depositBatch), Exception = e };
                     }
                 }
@@ -1243,6 +1242,7 @@ namespace PaymentProcessing.Data
                     }
                     catch (Exception e)
                     {
+                        if (lockAcquired) { _TransactionHandler.ReleaseLock(lockResult.LockTableId); }
                         return new ProcessProblemItem() { Problem = ProcessProblem.GeneralFailure, Message = string.Format("_PostFundingTransaction: Error deleting deposit batch {0}", depositBatch), Exception = e };
                     }
                     var achBatchHandler = new PaymentProcessing.Data.Processors.ACHBatchHandler();
@@ -1253,6 +1253,7 @@ namespace PaymentProcessing.Data
                     }
                     catch (Exception e)
                     {
+                        if (lockAcquired) { _TransactionHandler.ReleaseLock(lockResult.LockTableId); }
                         return new ProcessProblemItem() { Problem = ProcessProblem.GeneralFailure, Message = $"_PostFundingTransaction: Error deleting ACH batch code '{achBatch.BatchCode}'", Exception = e };
                     }
                 }
@@ -1362,8 +1363,8 @@ namespace PaymentProcessing.Data
             return _CreateInvoice(invoice);
         }
         /// <summary>
-        /// Returns 0 on any failure after emailing the error. The exception is not rethrown, so the
-        /// enclosing transaction carries on.
+        /// Emails the error of a failed insert and rethrows it, so the caller rolls the reversal
+        /// back.
         /// </summary>
         private int _CreateInvoice(Invoice i)
         {
@@ -1426,7 +1427,7 @@ namespace PaymentProcessing.Data
             catch (Exception e)
             {
                 PaymentProcessing.Processors.Exceptions.QualelixEftExceptions.TryEmailError(e, "", false);
-                return 0;
+                throw;
             }
         }
 
@@ -1446,7 +1447,7 @@ namespace PaymentProcessing.Data
         }
 
         /// <summary>
-        /// Returns 0 when the invoice id has no row, as with the id 0 from a failed _CreateInvoice.
+        /// Returns 0 when the invoice id has no row.
         /// </summary>
         private int _GetInvoiceNumber(int invoiceId)
         {
@@ -1482,7 +1483,7 @@ namespace PaymentProcessing.Data
                 cmd.Parameters.AddWithValue("@customerNumber", customerNumber);
                 cmd.Parameters.Add("@billId", System.Data.SqlDbType.Int).Direction = System.Data.ParameterDirection.Output;
                 cmd.ExecuteNonQuery();
-                return (int)(cmd.Parameters["@billId"].Value ?? 0);
+                return cmd.Parameters["@billId"].Value as int? ?? 0;
             }
         }
 
@@ -2372,8 +2373,8 @@ namespace PaymentProcessing.Data
         }
 
         /// <summary>
-        /// Returns the new batch id. TapeTotal is sent as both totals and Description as the memo,
-        /// so the batch's EnteredAmount and Memo are never stored.
+        /// Returns the new batch id. TapeTotal is sent as both totals, so the batch's EnteredAmount
+        /// is never stored.
         /// </summary>
         private int _CreateDepositBatch(DepositBatch depBatch)
         {
@@ -2385,7 +2386,7 @@ namespace PaymentProcessing.Data
                 cmd.Parameters.AddWithValue("@date", depBatch.Date);
                 cmd.Parameters.AddWithValue("@tape_total", depBatch.TapeTotal);
                 cmd.Parameters.AddWithValue("@entered_amount", depBatch.TapeTotal);
-                cmd.Parameters.AddWithValue("@memo", depBatch.Description);
+                cmd.Parameters.AddWithValue("@memo", depBatch.Memo);
                 cmd.Parameters.AddWithValue("@ready_to_deposit", depBatch.ReadyToDeposit);
                 cmd.Parameters.AddWithValue("@check_21", "N");
                 cmd.Parameters.AddWithValue("@created_by", depBatch.CreatedBy);

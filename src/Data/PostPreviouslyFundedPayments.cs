@@ -481,7 +481,7 @@ INNER JOIN dbo.AR_Category cat ON i.Category_Id = cat.Category_Id
                 cmd.Parameters.AddWithValue("@date", depBatch.Date);
                 cmd.Parameters.AddWithValue("@tape_total", depBatch.TapeTotal);
                 cmd.Parameters.AddWithValue("@entered_amount", depBatch.TapeTotal);
-                cmd.Parameters.AddWithValue("@memo", depBatch.Description);
+                cmd.Parameters.AddWithValue("@memo", depBatch.Memo);
                 cmd.Parameters.AddWithValue("@ready_to_deposit", depBatch.ReadyToDeposit);
                 cmd.Parameters.AddWithValue("@check_21", "N");
                 cmd.Parameters.AddWithValue("@created_by", depBatch.CreatedBy);

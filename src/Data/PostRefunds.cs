@@ -60,9 +60,8 @@ namespace PaymentProcessing.Data
                 var depositBatchId = _CreateDepositBatch(batchName, -refundAmt,
                                                     string.IsNullOrWhiteSpace(trans.CardType));
 
-                // Ids of 0 or 1 are not treated as valid, so nothing further is written. The
-                // method then returns an empty string without committing, even though a
-                // transaction is open.
+                // Ids of 0 or 1 are not treated as valid, so nothing further is written and the
+                // posting is rolled back below.
                 if (depositBatchId > 1)
                 {
                     // start from the AR_ACH_Batch record's deposit_batch_id and add a check/check detail
@@ -139,8 +138,18 @@ namespace PaymentProcessing.Data
                             // Commit happens only after both registers finish and the credit is
                             // updated.
                             CommitTransaction();
+                            isTransOpen = false;
                         }
                     }
+                }
+
+                if (isTransOpen)
+                {
+                    RollbackTransaction();
+                    isTransOpen = false;
+
+                    SEFTLogger.Write("Failed to create Deposit Batch, Check or Check Detail record while posting " + msg, true);
+                    return ("Failed to create Deposit Batch, Check or Check Detail record!");
                 }
             }
             catch (Exception ex)
@@ -467,10 +476,9 @@ WHERE a.ACH_Id = @ACH_Id;", tempMemConnection))
                 cmd.Parameters.AddWithValue("@description", depBatch.Description);
                 cmd.Parameters.AddWithValue("@date", depBatch.Date);
                 cmd.Parameters.AddWithValue("@tape_total", depBatch.TapeTotal);
-                // Entered amount is bound from TapeTotal, and memo is bound from Description. The
-                // Memo property set earlier is never sent.
+                // Entered amount is bound from TapeTotal, which the caller sets to the same amount.
                 cmd.Parameters.AddWithValue("@entered_amount", depBatch.TapeTotal);
-                cmd.Parameters.AddWithValue("@memo", depBatch.Description);
+                cmd.Parameters.AddWithValue("@memo", depBatch.Memo);
                 cmd.Parameters.AddWithValue("@ready_to_deposit", depBatch.ReadyToDeposit);
                 cmd.Parameters.AddWithValue("@check_21", "N");
                 cmd.Parameters.AddWithValue("@created_by", depBatch.CreatedBy);

@@ -80,9 +80,8 @@ namespace PaymentProcessing.Data
         {
             try
             {
-                // Commit and rollback errors are only logged, not rethrown, so callers cannot tell
-                // from these methods that they failed. When the logger is null, the error is lost
-                // entirely.
+                // A commit error is logged and rethrown, and the failed transaction is dropped;
+                // rollback errors are only logged.
                 _sqlTransaction.Commit();
                 _sqlTransaction.Dispose();
                 _sqlTransaction = null;
@@ -90,6 +89,9 @@ namespace PaymentProcessing.Data
             catch (Exception ex)
             {
                 _logger?.Write(ex);
+                _sqlTransaction.Dispose();
+                _sqlTransaction = null;
+                throw;
             }
         }
 
@@ -119,22 +121,22 @@ namespace PaymentProcessing.Data
                 command.Parameters.AddWithValue("@reg_type", RegisterType);
                 command.Parameters.Add("@posting_id", SqlDbType.Int).Direction = ParameterDirection.Output;
                 command.ExecuteNonQuery();
-                // The output value comes back as DBNull rather than null when the procedure sets
-                // nothing, so ?? does not guard the cast.
-                PostingId = (int)(command.Parameters["@posting_id"].Value ?? 0);
+                // The output value comes back as DBNull when the procedure sets nothing, which
+                // gives 0.
+                PostingId = command.Parameters["@posting_id"].Value as int? ?? 0;
             }
             return true;
         }
 
         /// <summary>
-        /// The UPDLOCK read of lock row 1 serialises postings. It runs without the transaction, so
-        /// the lock is only held past this statement if the caller's connection is already in one.
+        /// The UPDLOCK read of lock row 1 serialises postings. It runs in the open transaction, so
+        /// the lock is held until that transaction ends.
         /// </summary>
         protected bool LockTest()
         {
             SqlCommand selectCommand = new SqlCommand(
                 "SELECT Posting_Lock_Id FROM dbo.GL_Posting_Lock (UPDLOCK) WHERE Posting_Lock_Id = 1",
-                Connection) { CommandType = CommandType.Text, CommandTimeout = 300 };
+                Connection, Transaction) { CommandType = CommandType.Text, CommandTimeout = 300 };
 
             try
             {
@@ -183,7 +185,7 @@ namespace PaymentProcessing.Data
                     {
                         // Periods with status "O" or "R" accept postings; a date that falls in no
                         // period counts as closed.
-                        status = reader.GetString(0) ?? "C";
+                        status = reader.IsDBNull(0) ? "C" : reader.GetString(0);
                         openPeriod = status == "O" || status == "R";
                     }
                     else
@@ -232,10 +234,9 @@ namespace PaymentProcessing.Data
 
         protected void PostError()
         {
-            // It runs outside the transaction so the error record survives a rollback. While a
-            // transaction is open on this connection, SqlClient may reject a command that is not
-            // enrolled in it.
-            using (SqlCommand command = new SqlCommand("dbo.Posting_Error", Connection))
+            // It runs in the open transaction, if any, since the connection takes no command
+            // outside it; a rollback also removes the error record.
+            using (SqlCommand command = new SqlCommand("dbo.Posting_Error", Connection, Transaction))
             {
                 command.CommandType = CommandType.StoredProcedure;
                 command.CommandTimeout = 0;
@@ -259,9 +260,9 @@ namespace PaymentProcessing.Data
                 command.Parameters.Add("@errordescription", SqlDbType.NVarChar, 255).Direction = ParameterDirection.Output;
                 command.ExecuteNonQuery();
                 // Output values are read after execution; a null error description from the
-                // procedure arrives as DBNull and makes the string cast throw.
+                // procedure arrives as DBNull and is read as null.
                 this.ErrorCode = command.Parameters["@errorcode"].Value.ToString();
-                this.ErrorDescription = (string)command.Parameters["@errordescription"].Value;
+                this.ErrorDescription = command.Parameters["@errordescription"].Value as string;
             }
         }
 
@@ -278,7 +279,7 @@ namespace PaymentProcessing.Data
                 command.Parameters.Add("@errordescription", SqlDbType.NVarChar, 255).Direction = ParameterDirection.Output;
                 command.ExecuteNonQuery();
                 this.ErrorCode = command.Parameters["@errorcode"].Value.ToString();
-                this.ErrorDescription = (string)command.Parameters["@errordescription"].Value;
+                this.ErrorDescription = command.Parameters["@errordescription"].Value as string;
             }
         }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using ComBase.QualelixOffice;
+using MySqlConnector;
 using PaymentProcessing.Data;
 using PaymentProcessing.Data.Deposits;
 using PaymentProcessing.Data.GeneralLedger;
@@ -169,7 +171,16 @@ namespace PaymentProcessing.Tests {
 				var refund = new ACHTransactionHandler(db.ConnectionString).GetTransaction(achId);
 				var posting = new PostRefunds("clerk", db.ConnectionString, DateTime.Today);
 
-				Assert.Equal("", posting.DoPosting(Seed.Customer, creditId, "501", 40m, 10m, "4900", refund));
+				// While another posting holds the posting lock, the refund waits for it.
+				using (var other = new MySqlConnection($"Server=/run/mysqld/mysqld.sock;Protocol=Unix;User ID={Environment.UserName};Database={db.Name}")) {
+					other.Open();
+					var otherPosting = other.BeginTransaction();
+					new MySqlCommand("SELECT Posting_Lock_Id FROM GL_Posting_Lock WHERE Posting_Lock_Id = 1 FOR UPDATE", other, otherPosting).ExecuteScalar();
+					var posted = Task.Run(() => posting.DoPosting(Seed.Customer, creditId, "501", 40m, 10m, "4900", refund));
+					Assert.False(posted.Wait(1000));
+					otherPosting.Commit();
+					Assert.Equal("", posted.Result);
+				}
 				Assert.Equal(50m, db.Scalar("SELECT Used_Amount FROM AR_Credit WHERE Credit_Id = @p0", creditId));
 				Assert.Equal($"R{db.MerchantId}_CC{DateTime.Today:yyyyMMdd}|-40.00|-40.00", db.Scalar(
 					@"SELECT CONCAT_WS('|', b.Description, c.Amount, d.Amount) FROM AR_Deposit_Check c
@@ -181,6 +192,14 @@ namespace PaymentProcessing.Tests {
 				Assert.Equal("4900 40.00,4900 -40.00", db.Scalar(@"SELECT GROUP_CONCAT(CONCAT(a.Account_Code, ' ', d.Amount) ORDER BY d.Credit_Detail_Id)
 					FROM AR_Credit_Detail d JOIN GL_Account a ON a.Account_Id = d.Misc_Inc_Account_Id WHERE d.Credit_Id = @p0", creditId));
 				Assert.Equal("No Matching Credit found.", posting.DoRefundFailedSettlement(achId + 1));
+
+				// An ACH batch of the refund batch's name without a deposit batch: the refund is refused and nothing is kept.
+				var tomorrow = DateTime.Today.AddDays(1);
+				db.Execute("INSERT INTO AR_ACH_Batch (Batch_Code) VALUES (@p0)", $"R{db.MerchantId}_CC{tomorrow:yyyyMMdd}");
+				using (var later = new PostRefunds("clerk", db.ConnectionString, tomorrow)) {
+					Assert.Equal("Failed to create Deposit Batch, Check or Check Detail record!", later.DoPosting(Seed.Customer, creditId, "501", 40m, 10m, "4900", refund));
+				}
+				Assert.Equal(1L, db.Scalar("SELECT COUNT(*) FROM Edit_Log WHERE Comments = 'Refund EFT Transaction from Credit Memo: 501'"));
 			}
 		}
 

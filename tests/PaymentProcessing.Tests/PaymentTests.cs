@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using Newtonsoft.Json.Linq;
+using PaymentProcessing.Data;
 using PaymentProcessing.Models;
 using PaymentProcessing.Models.Payments;
 using PaymentProcessing.Processors;
@@ -138,6 +139,23 @@ namespace PaymentProcessing.Tests {
 
 				Assert.True(new PaymentClient(db.ConnectionString, "tester").PaymentsEnabled());
 				Assert.Equal("R", db.Scalar("SELECT Status FROM GL_Accounting_Period"));
+			}
+		}
+
+		[Fact]
+		public void ReversalInClosedPeriodRaisesInvoiceForCustomerWithoutActiveBillingProfile() {
+			using (var db = Seed.StandardCompany()) {
+				var client = new PaymentClient(db.ConnectionString, "tester");
+				var card = AddCard(client, Seed.Customer);
+				AddInvoice(db, Seed.Customer, 5004, 120.00m);
+				var trans = client.MakePayment(card, new List<IPaymentInvoice> { new InvoicePayment { InvoiceNumber = 5004, PaymentAmount = 120.00m } });
+				db.Execute("UPDATE AR_Customer_Bill SET Inactive = 'Y' WHERE Customer_Bill_Id > 1");
+				db.Execute("UPDATE GL_Accounting_Period SET Status = 'C'");
+
+				var result = new PostPayments("tester", db.ConnectionString, "MAIN", db.MerchantId, TransactionGroup.CreditCards, true, DateTime.Today).ReversePosting(trans.Id);
+
+				Assert.False(result.HasProblems);
+				Assert.Equal("120.00|1", Row(db, "SELECT CONCAT_WS('|', Net_Due, Customer_Bill_Id) FROM AR_Invoice WHERE Invoice_Number > 5004"));
 			}
 		}
 
