@@ -41,16 +41,16 @@ namespace PaymentProcessing.Models.Payments
         {
             byte[] digits = new byte[16];
             char[] chars = new char[16];
-            int num = 0;
+            int digitCount = 0;
             for (int i = 0; i < cardNumber.Length; i++)
             {
                 if (Char.IsDigit(cardNumber, i))
                 {
-                    if (num == 16)
+                    if (digitCount == 16)
                         return false;
-                    digits[num] = Byte.Parse(cardNumber[i].ToString());
-                    chars[num] = cardNumber[i];
-                    num++;
+                    digits[digitCount] = Byte.Parse(cardNumber[i].ToString());
+                    chars[digitCount] = cardNumber[i];
+                    digitCount++;
                 }
                 else
                     return false;
@@ -59,20 +59,20 @@ namespace PaymentProcessing.Models.Payments
             switch(cardType)
             {
                 case "MAST":
-                    if (num != 16)
+                    if (digitCount != 16)
                         return false;
                     if (CreditCardType(new string(chars)) != "MAST")
                         return false;
                     break;
                 case "VISA":
-                    if (num == 16 || num == 13)
+                    if (digitCount == 16 || digitCount == 13)
                     {
                         if (digits[0] == 4)
                             break;
                     }
                     return false;
                 case "AMER":
-                    if (num == 15)
+                    if (digitCount == 15)
                     {
                         if (digits[0] == 3)
                         {
@@ -82,14 +82,14 @@ namespace PaymentProcessing.Models.Payments
                     }
                     return false;
                 case "DISC":
-                    if (num == 16)
+                    if (digitCount == 16)
                     {
                         if (digits[0] == 6 && digits[1] == 0 && digits[2] == 1 && digits[3] == 1)
                             break;
                     }
                     return false;
                 case "DINE":
-                    if (num == 14)
+                    if (digitCount == 14)
                     {
                         if (digits[0] == 3)
                         {
@@ -102,12 +102,12 @@ namespace PaymentProcessing.Models.Payments
                     }
                     return false;
                 case "JCB":
-                    if (num == 16)
+                    if (digitCount == 16)
                     {
                         if (digits[0] == 3 && digits[1] == 5)
                             break;
                     }
-                    else if (num == 15 && digits[0] == 3 && digits[1] == 5)
+                    else if (digitCount == 15 && digits[0] == 3 && digits[1] == 5)
                         break;
                     return false;
                 default:
@@ -115,9 +115,9 @@ namespace PaymentProcessing.Models.Payments
             }
 
             int sum = 0;
-            for (int i = num - 1; i >= 0; i--)
+            for (int i = digitCount - 1; i >= 0; i--)
             {
-                if (i % 2 == num % 2)
+                if (i % 2 == digitCount % 2)
                 {
                     int n = digits[i] * 2;
                     sum += n / 10 + n % 10;
