@@ -53,18 +53,18 @@ namespace PaymentProcessing.DataServices
                 {
                     if (dr.Read())
                     {
-                        var obj = new ReconciliationData { ReconciliationId = dr.ReadInt("ReconcileId").GetValueOrDefault(0), PaymentCompanyId = dr.ReadInt("PaymentCompanyId").GetValueOrDefault(0), TransactionStartTime = dr.ReadDate("TransactionStartTime").GetValueOrDefault(), TransactionEndTime = dr.ReadDate("TransactionEndTime").GetValueOrDefault(), Status = dr.ReadBool("Status").GetValueOrDefault(), ConsecutiveFailures = dr.ReadInt("ConsecutiveFailures").GetValueOrDefault(0) };
+                        var reconciliation = new ReconciliationData { ReconciliationId = dr.ReadInt("ReconcileId").GetValueOrDefault(0), PaymentCompanyId = dr.ReadInt("PaymentCompanyId").GetValueOrDefault(0), TransactionStartTime = dr.ReadDate("TransactionStartTime").GetValueOrDefault(), TransactionEndTime = dr.ReadDate("TransactionEndTime").GetValueOrDefault(), Status = dr.ReadBool("Status").GetValueOrDefault(), ConsecutiveFailures = dr.ReadInt("ConsecutiveFailures").GetValueOrDefault(0) };
                         // A true Status means the last run succeeded, so the new window starts
                         // where that run ended; after a failure the old start is kept and the
                         // window widens to cover the failed range again.
-                        if (obj.Status)
+                        if (reconciliation.Status)
                         {
-                            obj.TransactionStartTime = obj.TransactionEndTime;
+                            reconciliation.TransactionStartTime = reconciliation.TransactionEndTime;
                         }
                         // The end is always moved to now, whatever was stored.
-                        obj.TransactionEndTime = DateTime.Now;
+                        reconciliation.TransactionEndTime = DateTime.Now;
 
-                        return obj;
+                        return reconciliation;
                     }
                 }
             }

@@ -33,10 +33,10 @@ namespace PaymentProcessing.Extensions
 
         public static DateTime ToDateTime(this string s)
         {
-            DateTime iValue = DateTime.MinValue;
-            if (DateTime.TryParse(s, out iValue))
+            DateTime date = DateTime.MinValue;
+            if (DateTime.TryParse(s, out date))
             {
-                return iValue;
+                return date;
             }
 
             // Unparsable text gives the current time, not MinValue, so a bad value cannot be told

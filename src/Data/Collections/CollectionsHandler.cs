@@ -25,9 +25,9 @@ namespace PaymentProcessing.Data.Collections
         public int Add(CollectionEvent item, SqlConnection conn = null, SqlTransaction transaction = null)
         {
             // A connection created here is disposed on leaving, also when ExecuteNonQuery throws.
-            SqlConnection _db = (conn == null) ? new SqlConnection(_ConnectionString) : conn;
-            using ((conn == null) ? _db : null)
-            using (SqlCommand cmd = new SqlCommand("dbo.Collection_Event_ADD", _db))
+            SqlConnection connection = (conn == null) ? new SqlConnection(_ConnectionString) : conn;
+            using ((conn == null) ? connection : null)
+            using (SqlCommand cmd = new SqlCommand("dbo.Collection_Event_ADD", connection))
             {
                 // A transaction must belong to the passed connection for the insert to join it.
                 if (transaction != null)
@@ -44,21 +44,21 @@ namespace PaymentProcessing.Data.Collections
                 cmd.Parameters.AddWithValue("@description", item.Description);                
                 cmd.Parameters.AddWithValue("@balance", item.Balance);                
                 cmd.Parameters.AddWithValue("@payment", item.Payment);
-                var _ResultRow = new SqlParameter("@collection_event_id", SqlDbType.Int);
-                _ResultRow.Direction = ParameterDirection.Output;
-                cmd.Parameters.Add(_ResultRow);
+                var eventIdParameter = new SqlParameter("@collection_event_id", SqlDbType.Int);
+                eventIdParameter.Direction = ParameterDirection.Output;
+                cmd.Parameters.Add(eventIdParameter);
                 if(conn == null)
-                    _db.Open();
+                    connection.Open();
 
                 cmd.ExecuteNonQuery();
 
                 if (conn == null)
-                    _db.Close();
+                    connection.Close();
 
                 // A DBNull output yields an empty string, so the method returns 0 when no id was
                 // produced.
-                if (_ResultRow.Value != null && !string.IsNullOrEmpty(_ResultRow.Value.ToString()))
-                    return Convert.ToInt32(_ResultRow.Value);
+                if (eventIdParameter.Value != null && !string.IsNullOrEmpty(eventIdParameter.Value.ToString()))
+                    return Convert.ToInt32(eventIdParameter.Value);
 
                 return 0;
             }

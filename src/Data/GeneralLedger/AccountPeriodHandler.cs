@@ -146,7 +146,7 @@ namespace PaymentProcessing.Data.GeneralLedger
 
 		public AccountingPeriodStatus GetPeriodStatus(int id)
 		{
-			AccountingPeriodStatus rezz;
+			AccountingPeriodStatus status;
 			using (var conn = new SqlConnection(_ConnectionString))
 			{
 				using (var oCmd = new SqlCommand(
@@ -160,11 +160,11 @@ namespace PaymentProcessing.Data.GeneralLedger
 					oCmd.ExecuteNonQuery();
 					// The first character of the status is cast straight to the enum, so a status
 					// letter not listed in AccountingPeriodStatus gives an unnamed enum value.
-					rezz = (AccountingPeriodStatus)oCmd.Parameters["@Status"].Value.ToString()[0];
+					status = (AccountingPeriodStatus)oCmd.Parameters["@Status"].Value.ToString()[0];
 				}
 			}
 
-			return rezz;
+			return status;
 		}
 
 		/// <summary>
@@ -172,7 +172,7 @@ namespace PaymentProcessing.Data.GeneralLedger
 		/// </summary>
 		public AccountingPeriodStatus GetPeriodStatus(DateTime? effective = null)
 		{
-			AccountingPeriodStatus rezz;
+			AccountingPeriodStatus status;
 			using (var conn = new SqlConnection(_ConnectionString))
 			{
 				using (var oCmd = new SqlCommand(
@@ -184,17 +184,17 @@ namespace PaymentProcessing.Data.GeneralLedger
 					oCmd.Parameters.Add("@Status", SqlDbType.NVarChar, 1).Direction = ParameterDirection.Output;
 					conn.Open();
 					oCmd.ExecuteNonQuery();
-					rezz = (AccountingPeriodStatus)oCmd.Parameters["@Status"].Value.ToString()[0];
+					status = (AccountingPeriodStatus)oCmd.Parameters["@Status"].Value.ToString()[0];
 				}
 			}
 
-			return rezz;
+			return status;
 
 		}
 
 		public int FindCurrentFiscalYear()
 		{
-			int rez;
+			int fiscalYear;
 			using (var conn = new SqlConnection(_ConnectionString))
 			{
 				using (var oCmd = new SqlCommand("dbo.Accounting_Period_FiscalYear", conn))
@@ -204,11 +204,11 @@ namespace PaymentProcessing.Data.GeneralLedger
 
 					conn.Open();
 					// The cast assumes the procedure returns a single int in the first column.
-					rez = (int)oCmd.ExecuteScalar();
+					fiscalYear = (int)oCmd.ExecuteScalar();
 				}
 			}
 
-			return rez;
+			return fiscalYear;
 		}
 
 

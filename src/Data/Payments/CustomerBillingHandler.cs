@@ -68,7 +68,7 @@ namespace PaymentProcessing.Data.Payments
             return null;
         }
 
-        internal string GetUnlinkedCustomer(string metchantId, string provider)
+        internal string GetUnlinkedCustomer(string merchantId, string provider)
         {
            
             if (provider.IsNullOrEmpty()) throw new ArgumentNullException("provider");
