@@ -97,12 +97,7 @@ namespace PaymentProcessing.DataServices
             // Passes the connection string, not Db, so the handler opens its own connection.
             var handler = new AccountPeriodHandler(Db.ConnectionString, null);
 
-            var result = handler.PostingEnabled(DateTime.Today);
-            if (result)
-            {
-                return true;
-            }
-            return false;
+            return handler.PostingEnabled(DateTime.Today);
         }
 
         /// <summary>

@@ -1121,7 +1121,6 @@ namespace PaymentProcessing.DataServices
                     {
                         if (r.Read())
                         {
-                            var type = r.ReadString("Type_UAIM", "");
                             result = r.ReadDecimal("Used_Amount") ?? default(decimal);
                         }
                         return result;

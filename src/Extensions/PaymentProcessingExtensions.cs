@@ -82,7 +82,7 @@ namespace PaymentProcessing.Extensions
                                                 IPaymentInfo paymentInfo = null,
                                                 TransactionResponse response = null)
         {
-            Transaction result = new Transaction
+            return new Transaction
                                  {
                                      Amount = transaction.InvoiceAmount,
                                      AuditUser = transaction.UserCode ?? "",
@@ -117,7 +117,6 @@ namespace PaymentProcessing.Extensions
                                      VoidReason = transaction.VoidReason,
                                      Voided = transaction.Voided == "Y"
                                  };
-            return result;
         }
 
         internal static IList<TransactionResult> ToTransactionResults(this IList<IntegraPayTransactionSearchResult> results)

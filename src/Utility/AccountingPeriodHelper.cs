@@ -14,8 +14,7 @@ namespace PaymentProcessing.Utility
         public static bool IsAccountingPeriodOpen(ComBase.QualelixOffice.IQualelixConnectionFactory db, int userId)
         {
             var aps = new GeneralDataService(db);
-            var retval = aps.IsAccountingPeriodOpen(DateTime.Now, userId);
-            return retval;
+            return aps.IsAccountingPeriodOpen(DateTime.Now, userId);
         }
 
         public static void ShowAccountingPeriodClosedMessage()

@@ -91,8 +91,7 @@ namespace PaymentProcessing.Data.GeneralLedger
 					// The cast assumes a period contains the date; if none does, ExecuteScalar
 					// returns null and the cast throws. If periods overlap, the first row returned
 					// wins.
-					var rezz = (int)oCmd.ExecuteScalar();
-					return rezz;
+					return (int)oCmd.ExecuteScalar();
 				}
 			}
 		}
