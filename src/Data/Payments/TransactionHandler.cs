@@ -109,7 +109,7 @@ INNER JOIN dbo.AR_Customer_Bill bill on bill.Customer_Bill_Id = inv.Customer_Bil
             bool cc = record.GetYN(4);
             // The detail type is the first character of Type_UAIM cast to the enum, so an empty
             // Type_UAIM throws IndexOutOfRangeException.
-            item.TypeUIAM = (DetailType)(((string)record.GetString(5))[0]);
+            item.TypeUIAM = (DetailType)record.GetString(5)[0];
             item.InvoiceNumber = record.GetInt32(6);
             item.MiscellaneousAccount = record.GetString(8);
             item.Amount = record.GetDecimal(10);

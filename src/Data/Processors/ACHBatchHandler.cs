@@ -42,7 +42,7 @@ namespace PaymentProcessing.Data.Processors
                             item.PostedBy       = reader.GetString(5);
                             item.DepositBatchId = reader.GetInt32(6);
                             item.ArchiveFileName = reader.GetString(7);
-                            item.TypeCAB        = Convert.ToString( reader.GetString(8));
+                            item.TypeCAB        = reader.GetString(8);
                             item.Closed         = reader.GetYN(9) ? "Y" : "N";
                             item.BranchCode     = reader.GetString(10);
                             item.HoldDate       = reader.GetDateTime(11);
