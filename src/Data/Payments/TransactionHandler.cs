@@ -979,14 +979,14 @@ WHERE Trace_Number IN(SELECT Trace_Number FROM dbo.AR_ACH WHERE ACH_Id = @New_AC
         /// Locks a transaction
         /// </summary>
         public LockTableParameters LockTransaction(int achId, string userCode = "QualelixEFTService") {
-            return AcquireLock("AR ACH", achId.ToString(), userCode);
+            return AcquireLock(PaymentProcessingConstants.LockTableTableNameTx, achId.ToString(), userCode);
         }
 
         /// <summary>
         /// Locks a batch
         /// </summary>
         public LockTableParameters LockBatch(string batchName) {
-            return AcquireLock("AR ACH BATCH", batchName);
+            return AcquireLock(PaymentProcessingConstants.LockTableTableNameBatch, batchName);
         }
 
         /// <summary>
@@ -1005,9 +1005,9 @@ WHERE Trace_Number IN(SELECT Trace_Number FROM dbo.AR_ACH WHERE ACH_Id = @New_AC
                     cmd.Parameters.AddWithValue("@userCode", string.IsNullOrEmpty(userCode) ? "QualelixPaymentProcessing" : userCode);
                     cmd.Parameters.AddWithValue("@lockTime", DateTime.Now);
                     cmd.Parameters.AddWithValue("@form", string.Empty);
-                    cmd.Parameters.AddWithValue("@description", "Qualelix Payment Processing");
-                    cmd.Parameters.AddWithValue("@tableOrProc", "T");
-                    cmd.Parameters.AddWithValue("@applicationId", 5);
+                    cmd.Parameters.AddWithValue("@description", PaymentProcessingConstants.LockTableDescription);
+                    cmd.Parameters.AddWithValue("@tableOrProc", PaymentProcessingConstants.LockTableTableOrProc);
+                    cmd.Parameters.AddWithValue("@applicationId", PaymentProcessingConstants.LockTableApplicationId);
                     cmd.Parameters.Add("@locktableId", System.Data.SqlDbType.Int).Direction = System.Data.ParameterDirection.Output;
                     cmd.Parameters.Add("@errMsg", System.Data.SqlDbType.NVarChar, -1).Direction = System.Data.ParameterDirection.Output;
                     cn.Open();

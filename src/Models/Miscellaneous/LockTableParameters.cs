@@ -1,3 +1,5 @@
+using PaymentProcessing.Utility;
+
 namespace PaymentProcessing.Models.Miscellaneous
 {
     /// <summary>
@@ -7,11 +9,11 @@ namespace PaymentProcessing.Models.Miscellaneous
     {
         public string Code { get; set; } = "";
         public string UserCode { get; set; } = "";
-        public string TableName { get; set; } = "AR ACH";
+        public string TableName { get; set; } = PaymentProcessingConstants.LockTableTableNameTx;
         public string Form { get; set; } = "";
-        public string Description { get; set; } = "Qualelix Payment Processing";
-        public string TableOrProcedure { get; set; } = "T";
-        public int ApplicationId { get; set; } = 5;
+        public string Description { get; set; } = PaymentProcessingConstants.LockTableDescription;
+        public string TableOrProcedure { get; set; } = PaymentProcessingConstants.LockTableTableOrProc;
+        public int ApplicationId { get; set; } = PaymentProcessingConstants.LockTableApplicationId;
         public string ErrMsg { get; set; } = "";
         public int LockTableId { get; set; }
 
