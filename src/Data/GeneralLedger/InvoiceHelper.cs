@@ -7,6 +7,7 @@ namespace PaymentProcessing.Data.GeneralLedger
     using Models.Payments;
     using Extensions;
     using PaymentProcessing.Processors.Exceptions;
+    using Utility;
 
     /// <summary>
     /// Builds a returned-payment invoice and its single line item on a caller-owned connection and
@@ -45,7 +46,7 @@ namespace PaymentProcessing.Data.GeneralLedger
         {
             // Placeholder date written to every service, payment and printed date on the invoice
             // and its line, since those columns are filled rather than left null.
-            var arDate = new DateTime(1899, 12, 30);
+            var arDate = PaymentProcessingConstants.NullDate;
             // The number is drawn before any setup check, so if a later lookup throws, a number
             // has been consumed unless the caller rolls back the transaction.
             var invoiceNumber = GetNextInvoiceNumber();
@@ -246,7 +247,7 @@ namespace PaymentProcessing.Data.GeneralLedger
         /// </summary>
         public int CreateInvoiceItem(int invoiceNumber, string itemCode, string itemDescription, int customerSiteId, decimal amount)
         {
-            DateTime arDate = new DateTime(1899, 12, 30);
+            DateTime arDate = PaymentProcessingConstants.NullDate;
 
             try
             {
