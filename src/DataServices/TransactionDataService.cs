@@ -663,7 +663,6 @@ namespace PaymentProcessing.DataServices
                     cmd.CommandText = sql;
                     cmd.CommandType = CommandType.Text;
                     if (transaction != null) { cmd.Transaction = transaction; }
-                    cmd.CommandType = CommandType.Text;
                     cmd.Parameters.AddWithValue("@amount", amount);
                     cmd.Parameters.AddWithValue("@invoiceId", invoiceId);
                     cmd.ExecuteNonQuery();
