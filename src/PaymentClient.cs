@@ -318,8 +318,8 @@ namespace PaymentProcessing
 
             // A01 is the only approved response code here: A01 gives "APPROVED", any other code
             // gives "REJECTED". The inner "Y"/"N" step does not change the outcome.
-            string rslt = ((result.ResponseCode == "A01") ? "Y" : "N") == "Y" ? "APPROVED" : "REJECTED";
-            handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, rslt, result.Message);
+            string transStatus = ((result.ResponseCode == "A01") ? "Y" : "N") == "Y" ? "APPROVED" : "REJECTED";
+            handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, transStatus, result.Message);
 
             // Ledger posting and settlement happen only on success. A failed charge has already
             // had its response recorded above before the exception is thrown.
@@ -371,7 +371,7 @@ namespace PaymentProcessing
 
                 case DetailType.Invoice:
                     returnTrans.Amount = amount;
-                    var thisList = new List<IPaymentInvoice>();
+                    var invoices = new List<IPaymentInvoice>();
                     try
                     {
                         // int.Parse fails on null, non-numeric or out-of-range text. Each of these
@@ -379,13 +379,13 @@ namespace PaymentProcessing
                         // parse error kept as the inner exception.
                         int inv = int.Parse(reference);
                         var ip = new InvoicePayment() { InvoiceNumber = inv, PaymentAmount = amount};
-                        thisList.Add(ip);
+                        invoices.Add(ip);
                     }
                     catch (Exception e)
                     {
                         throw new ArgumentOutOfRangeException("reference", e);
                     }
-                    return MakePayment(returnTrans, thisList);
+                    return MakePayment(returnTrans, invoices);
 
                 case DetailType.Miscellaneous:
                     returnTrans.MiscellaneousAccount = reference ?? throw new ArgumentNullException("reference");
@@ -416,10 +416,10 @@ namespace PaymentProcessing
             // transaction's own invoice number and amount.
             if (trans.TypeUIAM == DetailType.Invoice)
             {
-                var thisList = new List<IPaymentInvoice>();
+                var invoices = new List<IPaymentInvoice>();
                 var ip = new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, PaymentAmount = trans.Amount};
-                thisList.Add(ip);
-                return MakePayment(trans, thisList);
+                invoices.Add(ip);
+                return MakePayment(trans, invoices);
             }
             if (trans.PaymentInfo == null) throw new ArgumentNullException("info");
             if (String.IsNullOrWhiteSpace(trans.PaymentInfo.CustomerNumber))
@@ -460,8 +460,8 @@ namespace PaymentProcessing
 
                 // The nested conditional reads as: A01 on a credit gives "REFUNDED", A01 on a sale
                 // gives "APPROVED", and any other code gives "REJECTED".
-                string rslt = result.ResponseCode == "A01" ? trans.IsCredit ? "REFUNDED" : "APPROVED" : "REJECTED";
-                handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, rslt, result.Message);
+                string transStatus = result.ResponseCode == "A01" ? trans.IsCredit ? "REFUNDED" : "APPROVED" : "REJECTED";
+                handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, transStatus, result.Message);
 
                 if (result.IsSuccess)
                 {
@@ -736,18 +736,18 @@ namespace PaymentProcessing
                     break;
 
                 case DetailType.Invoice:
-                    var thisList = new List<IPaymentInvoice>();
+                    var invoices = new List<IPaymentInvoice>();
                     try
                     {
                         int inv = int.Parse(reference);
                         var ip = new InvoicePayment() { InvoiceNumber = inv, PaymentAmount = amount };
-                        thisList.Add(ip);
+                        invoices.Add(ip);
                     }
                     catch (Exception e)
                     {
                         throw new ArgumentOutOfRangeException("reference", e);
                     }
-                    return CaptureTransaction(trans, thisList);
+                    return CaptureTransaction(trans, invoices);
                 
                 default:
                     throw new ArgumentOutOfRangeException("type");
@@ -765,11 +765,11 @@ namespace PaymentProcessing
             // list. That overload handles the invoice rows and forces the type to Invoice.
             if (trans.TypeUIAM == DetailType.Invoice)
             {
-                var thisList = new List<IPaymentInvoice>
+                var invoices = new List<IPaymentInvoice>
                 {
                     new InvoicePayment() { InvoiceNumber = trans.InvoiceNumber, PaymentAmount = trans.Amount }
                 };
-                return CaptureTransaction(trans, thisList);
+                return CaptureTransaction(trans, invoices);
             }
             if (trans.PaymentInfo == null) throw new ArgumentNullException("info");
             if (String.IsNullOrWhiteSpace(trans.PaymentInfo.CustomerNumber))
@@ -859,7 +859,7 @@ namespace PaymentProcessing
                                     trans, result, String.Empty, trans.PaymentInfo.CardType, result.TransactionId,
                                     String.Empty, String.Empty, String.Empty);
 
-                        string rslt = result.ResponseCode == "A01" ? trans.IsCredit ? "REFUNDED" : "APPROVED" : "REJECTED";
+                        string transStatus = result.ResponseCode == "A01" ? trans.IsCredit ? "REFUNDED" : "APPROVED" : "REJECTED";
 
                         LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
                         TransactionGroup group = (trans.PaymentInfo.IsCreditCard)
@@ -879,7 +879,7 @@ namespace PaymentProcessing
 
                         // Here the transaction is marked submitted only after posting succeeds.
                         // MakePayment marks it submitted before posting.
-                        handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, rslt, result.Message);
+                        handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, transStatus, result.Message);
 
                         if (result.ImmediateSettlement)
                         {
@@ -1015,7 +1015,7 @@ namespace PaymentProcessing
                             trans, result, String.Empty, trans.PaymentInfo.CardType, result.TransactionId,
                             String.Empty, String.Empty, String.Empty);
 
-                    string rslt = result.ResponseCode == "A01" ? "APPROVED" : "REJECTED";
+                    string transStatus = result.ResponseCode == "A01" ? "APPROVED" : "REJECTED";
 
                     LookupItem branchInfo = GetBranchInfo(trans.CustomerNumber);
                     TransactionGroup group = (trans.PaymentInfo.IsCreditCard)
@@ -1032,7 +1032,7 @@ namespace PaymentProcessing
                         throw BuildPostingException(posted);
                     }
 
-                    handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, rslt, result.Message);
+                    handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, transStatus, result.Message);
 
                     if (result.ImmediateSettlement)
                     {

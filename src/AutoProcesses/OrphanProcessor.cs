@@ -133,9 +133,9 @@ namespace PaymentProcessing.AutoProcesses
                 }
 
                 // if the effective entry date of the orphan (or, if null, the hold date of the orphan) is older than X day(s), void it else process it
-                DateTime x = orphan.EnteredDate == null ? new DateTime(1980, 1, 1) : (DateTime) orphan.EnteredDate;
-                DateTime y = orphan.HoldDate == null ? new DateTime(1980, 1, 1) : (DateTime) orphan.HoldDate;
-                DateTime mostRecent = DateTime.Compare(x, y) > 0 ? x : y;
+                DateTime enteredDate = orphan.EnteredDate == null ? new DateTime(1980, 1, 1) : (DateTime) orphan.EnteredDate;
+                DateTime holdDate = orphan.HoldDate == null ? new DateTime(1980, 1, 1) : (DateTime) orphan.HoldDate;
+                DateTime mostRecent = DateTime.Compare(enteredDate, holdDate) > 0 ? enteredDate : holdDate;
                 // Example: with MaximumRetrievalDays = 5 on June 10, the cutoff is June 5 at
                 // midnight. A most recent date of June 4 is voided, and June 5 is processed.
                 if (mostRecent < DateTime.Now.Date.AddDays(-configOptions.MaximumRetrievalDays))

@@ -780,14 +780,14 @@ namespace PaymentProcessing.AutoProcesses
 
 		private void UpdateFundingBatch(FundingResult funding)
 		{
-			var transRetHandler = new TransactionController(_db.ConnectionString, "SedonaEFTService");
-			transRetHandler.UpdateFundingBatch(funding);
+			var controller = new TransactionController(_db.ConnectionString, "SedonaEFTService");
+			controller.UpdateFundingBatch(funding);
 		}
 
 		private ProcessResult DoForteFundingDepositBatch(AchTransaction transaction, TransactionResult settlement, FundingResult funding)
 		{
-			var transRetHandler = new TransactionController(_db.ConnectionString, "SedonaEFTService");
-			return transRetHandler.PostFundingTransaction(transaction, settlement, funding);
+			var controller = new TransactionController(_db.ConnectionString, "SedonaEFTService");
+			return controller.PostFundingTransaction(transaction, settlement, funding);
 		}
 
 		#endregion
@@ -1155,8 +1155,8 @@ namespace PaymentProcessing.AutoProcesses
 			handler.UpdateSettlementResponse(sedonaTransaction.TraceNumber,
 											TransactionStatus.Settled, settlementDate, sedonaTransaction.TransMessage);
 
-			var transRetHandler = new TransactionController(_db.ConnectionString, "SedonaEFTService");
-			res = transRetHandler.PostTransaction(sedonaTransaction);
+			var controller = new TransactionController(_db.ConnectionString, "SedonaEFTService");
+			res = controller.PostTransaction(sedonaTransaction);
 
 			//log dispute status
 			if (!string.IsNullOrEmpty(disputeStatus))

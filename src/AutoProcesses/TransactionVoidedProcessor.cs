@@ -145,17 +145,17 @@ namespace PaymentProcessing.AutoProcesses
             {
                 // The processor reference is trimmed to the form stored as Trans_Reference before
                 // lookup; an empty result means there is no local record to match.
-                var idstringa = voided.TransactionId.TrimProcessorTransactionReference(ProcessorType.IntegraPay);
+                var reference = voided.TransactionId.TrimProcessorTransactionReference(ProcessorType.IntegraPay);
 
-                if (!string.IsNullOrEmpty(idstringa))
+                if (!string.IsNullOrEmpty(reference))
                 {
-                    var ach_id = hndlr.GetTransaction(idstringa);
+                    var ach_id = hndlr.GetTransaction(reference);
 
                     // A non-positive id means no local record matched, so transaction stays null
                     // and nothing is voided.
                     if (ach_id > 0)
                     {
-                        var msg = string.Format("ProcessVoidedTransaction: Found ACH_Id {0} with Trans_Reference {1}", ach_id, idstringa);
+                        var msg = string.Format("ProcessVoidedTransaction: Found ACH_Id {0} with Trans_Reference {1}", ach_id, reference);
                         _logger.Write(msg);
                         ServiceLogHelper.Add(_db, msg);
                         tableParameter = hndlr.LockAchRecord(ach_id,"");

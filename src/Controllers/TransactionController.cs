@@ -290,12 +290,12 @@ namespace PaymentProcessing.Controllers
                         // An orphan without a gateway response goes back to Ready with submitted
                         // set to false. 1899-12-30 is the OLE Automation zero date, stored as the
                         // submitted date.
-                        var orchanRecheck = _UpdateTransactionOnSubmissionResponse(transaction, transactionReference, TransactionStatus.Ready, "", "",
+                        var orphanRecheck = _UpdateTransactionOnSubmissionResponse(transaction, transactionReference, TransactionStatus.Ready, "", "",
                             Resources.OrphanProcessReturnedToReady, "", false, new DateTime(1899, 12, 30));
 
-                        if (orchanRecheck.Problem != ProcessProblem.None)
+                        if (orphanRecheck.Problem != ProcessProblem.None)
                         {
-                            _result.AddProblem(orchanRecheck);
+                            _result.AddProblem(orphanRecheck);
                         }
 
                         return _result;
