@@ -291,7 +291,7 @@ namespace PaymentProcessing.Controllers
                         // set to false. 1899-12-30 is the OLE Automation zero date, stored as the
                         // submitted date.
                         var orphanRecheck = _UpdateTransactionOnSubmissionResponse(transaction, transactionReference, TransactionStatus.Ready, "", "",
-                            Resources.OrphanProcessReturnedToReady, "", false, new DateTime(1899, 12, 30));
+                            Resources.OrphanProcessReturnedToReady, "", false, PaymentProcessingConstants.NullDate);
 
                         if (orphanRecheck.Problem != ProcessProblem.None)
                         {
@@ -1207,7 +1207,7 @@ namespace PaymentProcessing.Controllers
                     // searches by. The single card name is used as both the first and last name.
                     return new ProcessorTransaction
                     {
-                        Action = "sale",
+                        Action = TransactionAction.SALE,
                         AuthorizationAmount = transaction.InvoiceAmount,
                         PaymentInfo = info,
                         IsCommercial = transaction.IsCommercial,
@@ -1230,7 +1230,7 @@ namespace PaymentProcessing.Controllers
                     // carries a distinct reference, and declines record that GUID.
                     return new ProcessorTransaction
                     {
-                        Action = "sale",
+                        Action = TransactionAction.SALE,
                         PaymentInfo = info,
                         AuthorizationAmount = transaction.InvoiceAmount,
                         TransactionDate = DateTime.Now,
