@@ -303,11 +303,10 @@ namespace PaymentProcessing
             foreach (var inv in invoices)
                 handler.AddAchInvoice(trans.Id, inv.InvoiceNumber, inv.PaymentAmount);
 
-            TransactionResult result;
             // The charge is sent to the processor only after the record and its invoice rows
             // exist. A processor error from this call leaves those rows in place without a
             // response.
-            result = processor.ProcessTransaction(trans);
+            var result = processor.ProcessTransaction(trans);
 
             if (trans.PaymentInfo.IsCreditCard)
                 handler.UpdateTransactionResponse(trans, result, String.Empty, trans.PaymentInfo.CardType, result.TransactionId,
@@ -777,8 +776,7 @@ namespace PaymentProcessing
 
             var processor = GetCustomerProcessor(trans.PaymentInfo.CustomerNumber) ?? throw new ArgumentException("Invalid CustomerNumber.");
 
-            TransactionResult result;
-            result = processor.CaptureTransaction(trans);
+            var result = processor.CaptureTransaction(trans);
 
             if (result.IsSuccess)
             {
@@ -936,10 +934,9 @@ namespace PaymentProcessing
                     trans.Description = "Multiple Invoices";
             }
 
-            TransactionResult result;
             // The processor capture runs first. A failed capture throws its message before any
             // local record, lock or invoice row is written.
-            result = processor.CaptureTransaction(trans);
+            var result = processor.CaptureTransaction(trans);
             if (result.IsSuccess)
             {
                 var lockTable = new LockTableParameters();     // for returning resource lock data

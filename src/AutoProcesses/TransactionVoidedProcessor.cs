@@ -137,8 +137,7 @@ namespace PaymentProcessing.AutoProcesses
             var hndlr = new ACHTransactionHandler(_db);
             AchTransaction transaction = null;
 
-            LockTableParameters tableParameter;
-            tableParameter = new LockTableParameters();
+            LockTableParameters tableParameter = new LockTableParameters();
             var lockAcquired = false;
 
             try

@@ -1269,15 +1269,13 @@ namespace PaymentProcessing.Controllers
 
                         // Get the credit card info for SAGE card payments.
                         case PaymentType.CreditCard:
-                            var cardType = transaction.CardType;
-
                             return new CreditCardInfo
                             {
                                 AccountName = transaction.NameOnCreditCard,
                                 ExpirationMonth = transaction.CreditCardExpirationMonth,
                                 ExpirationYear = transaction.CreditCardExpirationYear,
                                 EncryptedNumber = transaction.CardNumber,
-                                CardType = cardType,
+                                CardType = transaction.CardType,
                                 LastFourDigits = transaction.LastFourDigits,
                                 Token = transaction.AchToken
                             };
