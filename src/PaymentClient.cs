@@ -316,8 +316,8 @@ namespace PaymentProcessing
                                                   String.Empty, String.Empty, String.Empty);
 
             // A01 is the only approved response code here: A01 gives "APPROVED", any other code
-            // gives "REJECTED". The inner "Y"/"N" step does not change the outcome.
-            string transStatus = ((result.ResponseCode == "A01") ? "Y" : "N") == "Y" ? "APPROVED" : "REJECTED";
+            // gives "REJECTED".
+            string transStatus = result.ResponseCode == "A01" ? "APPROVED" : "REJECTED";
             handler.UpdateTransactionSubmitted(trans.Id, "Y", result.TransactionId, transStatus, result.Message);
 
             // Ledger posting and settlement happen only on success. A failed charge has already

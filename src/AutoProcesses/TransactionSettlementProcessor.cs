@@ -226,7 +226,7 @@ namespace PaymentProcessing.AutoProcesses
 			// reported as a problem and nothing is processed.
 			if (settledTransactions == null)
 			{
-				var errMsg = string.Format(Resources.ProcessProblemPostForteSettlements);
+				var errMsg = Resources.ProcessProblemPostForteSettlements;
 				ServiceLogHelper.Add(_db, $"SettleForteTransactions: {errMsg} ({startTime:yyyy-MM-dd HH:mm} - {endTime:yyyy-MM-dd HH:mm})", true);
 				result.AddProblem(ProcessProblem.GeneralTransactionNotFound, errMsg, false);
 				return result;
@@ -536,7 +536,7 @@ namespace PaymentProcessing.AutoProcesses
 					tranLocked = false;
 				}
 
-				var logMessage = $"{string.Format(Resources.ProcessProblemSettleTransactionsException, (processor != null ? processor.ProcessorName : null) ?? "None", achId)}";
+				var logMessage = string.Format(Resources.ProcessProblemSettleTransactionsException, processor?.ProcessorName ?? "None", achId);
 				_logger.Write(logMessage);
 				ServiceLogHelper.Add(_db, "SettleForteTransaction: " + logMessage, ex);
 				result.AddProblem(ProcessProblem.ExceptionThrownNonProcessEnding, logMessage, false, ex);
@@ -761,13 +761,13 @@ namespace PaymentProcessing.AutoProcesses
 
 				// The first message uses the processor type name, while the recorded problem uses
 				// the processor's name or "None", so the log and the result text can differ.
-				var logMessage = $"{ string.Format(Resources.ProcessProblemSettleTransactionsException, ProcessorType.Forte, achId)}";
+				var logMessage = string.Format(Resources.ProcessProblemSettleTransactionsException, ProcessorType.Forte, achId);
 				_logger.Write(logMessage);
 				ServiceLogHelper.Add(_db, "ProcessForteFundingTransaction: " + logMessage, ex);
 
 				result.AddProblem(
 					ProcessProblem.ExceptionThrownNonProcessEnding,
-					string.Format(Resources.ProcessProblemSettleTransactionsException, (processor != null ? processor.ProcessorName : null) ?? "None", achId),
+					string.Format(Resources.ProcessProblemSettleTransactionsException, processor?.ProcessorName ?? "None", achId),
 					false,
 					ex);
 			}
@@ -939,7 +939,7 @@ namespace PaymentProcessing.AutoProcesses
 					}
 
 					var logMessage = string.Format(Resources.ProcessProblemSettleTransactionsException,
-												(processor != null ? processor.ProcessorName : null) ?? "None", achId);
+												processor?.ProcessorName ?? "None", achId);
 					_logger.Write(logMessage);
 					ServiceLogHelper.Add(_db, "SettleIntegraPayTransactions: " + logMessage, ex);
 
