@@ -134,7 +134,7 @@ namespace PaymentProcessing.AutoProcesses
         private ProcessResult ProcessVoidedTransaction(TransactionResult voided)
         {
             var result = new ProcessResult();
-            var hndlr = new ACHTransactionHandler(_db);
+            var handler = new ACHTransactionHandler(_db);
             AchTransaction transaction = null;
 
             LockTableParameters tableParameter = new LockTableParameters();
@@ -148,20 +148,20 @@ namespace PaymentProcessing.AutoProcesses
 
                 if (!string.IsNullOrEmpty(reference))
                 {
-                    var ach_id = hndlr.GetTransaction(reference);
+                    var achId = handler.GetTransaction(reference);
 
                     // A non-positive id means no local record matched, so transaction stays null
                     // and nothing is voided.
-                    if (ach_id > 0)
+                    if (achId > 0)
                     {
-                        var msg = string.Format("ProcessVoidedTransaction: Found ACH_Id {0} with Trans_Reference {1}", ach_id, reference);
+                        var msg = string.Format("ProcessVoidedTransaction: Found ACH_Id {0} with Trans_Reference {1}", achId, reference);
                         _logger.Write(msg);
                         ServiceLogHelper.Add(_db, msg);
-                        tableParameter = hndlr.LockAchRecord(ach_id,"");
+                        tableParameter = handler.LockAchRecord(achId,"");
 
                         if (!tableParameter.LockAcquired())
                         {
-                            msg = string.Format("ProcessVoidedTransaction: ACH_Id {0} could not be locked: {1}", ach_id, tableParameter.ErrMsg);
+                            msg = string.Format("ProcessVoidedTransaction: ACH_Id {0} could not be locked: {1}", achId, tableParameter.ErrMsg);
                             result.AddProblem(ProcessProblem.ExceptionThrownNonProcessEnding, msg);
 
                             // An early return is safe here because no lock is held yet, so there
@@ -170,7 +170,7 @@ namespace PaymentProcessing.AutoProcesses
                         }
 
                         lockAcquired = true;
-                        transaction = hndlr.GetTransaction(ach_id);
+                        transaction = handler.GetTransaction(achId);
                     }
                 }
 
@@ -187,12 +187,12 @@ namespace PaymentProcessing.AutoProcesses
                 // The lock is released on the normal path and again in the catch block below,
                 // because there is no finally block.
                 if (lockAcquired)
-                    hndlr.ReleaseLockTableId(tableParameter.LockTableId);
+                    handler.ReleaseLockTableId(tableParameter.LockTableId);
             }
             catch (Exception ex)
             {
                 if (lockAcquired)
-                    hndlr.ReleaseLockTableId(tableParameter.LockTableId);
+                    handler.ReleaseLockTableId(tableParameter.LockTableId);
 
                 // AchId is read with ?. because the exception may come before the record is
                 // loaded.
