@@ -765,8 +765,7 @@ namespace PaymentProcessing.Data
                 cmd.Parameters.AddWithValue("@ach_id", achId);
                 using (var dr = cmd.ExecuteReader())
                 {
-                    var invoices = AchInvoice.ReadAchInvoices(dr);
-                    return invoices;
+                    return AchInvoice.ReadAchInvoices(dr);
                 }
             }
         }
@@ -1848,7 +1847,7 @@ namespace PaymentProcessing.Data
 
         private DepositBatch DepositBatchFromReader(SqlDataReader reader)
         {
-            var batch = new DepositBatch
+            return new DepositBatch
             {
                 DepositBatchId = reader.ReadInt("Deposit_Batch_Id") ?? 0,
                 Description = reader.ReadString("Description", string.Empty),
@@ -1860,7 +1859,6 @@ namespace PaymentProcessing.Data
                 CreatedBy = reader.ReadString("Created_By", string.Empty),
                 IsDeposited = (reader.ReadInt("Deposit_Id") > 1)
             };
-            return batch;
         }
 
         /// <summary>
@@ -1960,7 +1958,6 @@ namespace PaymentProcessing.Data
         /// </summary>
         private int _CreateDepositCheck(DepositCheck depositCheck, int achId)
         {
-            var id = 0;
             var message = string.Format(Properties.Resources.PostPaymentsCreateDepositCheck, depositCheck.CustomerNumber, achId, depositCheck.DepositBatchId);
             _logger.Write(message);
             SEFTLogger.Write(message);
@@ -2001,9 +1998,8 @@ namespace PaymentProcessing.Data
                 cmd.Parameters.Add(prm);
                 cmd.ExecuteNonQuery();
                 depositCheck.Id = Convert.ToInt32(prm.Value);
-                id = Convert.ToInt32(prm.Value);
             }
-            return id;
+            return depositCheck.Id;
         }
 
         private int _CreateDepositCheckDetail(int depositBatchId, int depositCheckId, string typeUAIM, 
@@ -2155,7 +2151,7 @@ namespace PaymentProcessing.Data
                 {
                     if (reader.Read())
                     {
-                        var paymentApplication = new PaymentApplication()
+                        return new PaymentApplication()
                         {
                             DetailType = type,
                             Id = reader.ReadInt(idField) ?? 0,
@@ -2167,7 +2163,6 @@ namespace PaymentProcessing.Data
                             BranchId = reader.ReadInt("Branch_Id") ?? 0,
                             UsedDate = reader.ReadDate("Used_Date") ?? DateTime.MinValue
                         };
-                        return paymentApplication;
                     }
                 }
             }
@@ -2566,8 +2561,7 @@ namespace PaymentProcessing.Data
                     {
                         if (reader.Read())
                         {
-                            var id = reader.ReadInt("Branch_Id");
-                            return id.HasValue ? id.GetValueOrDefault() : 1;
+                            return reader.ReadInt("Branch_Id") ?? 1;
                         }
                     }
                 }
