@@ -1299,7 +1299,7 @@ namespace PaymentProcessing.Data
         /// </summary>
         private int _CreateInvoice(PaymentApplication paymentApplication, decimal amount, int reversedInvoiceNumber)
         {
-            var zeroDate = new DateTime(1899, 12, 30);
+            var zeroDate = PaymentProcessingConstants.NullDate;
             var invoiceNumber = _GetNextInvoiceNumber();
             // For an invoice the new invoice reuses the original's receivable account. For a
             // deposit it uses the account set up for that deposit type.
