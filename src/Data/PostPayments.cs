@@ -632,7 +632,7 @@ namespace PaymentProcessing.Data
             foreach (var paDetail in paymentApplicationDetails)
             {
                 bool postPeriodIsOpen;
-                PaymentApplication paymentApplication2;
+                PaymentApplication nestedApplication;
                 switch (paDetail.TypeUaim)
                 {
                     // Invoice applications: in an open period the invoice's payment is taken back.
@@ -673,29 +673,29 @@ namespace PaymentProcessing.Data
                         });
                         continue;
                     case "U":
-                        paymentApplication2 = _GetPaymentApplication(DetailType.UnappliedCash, paDetail.UnappliedCashId);
+                        nestedApplication = _GetPaymentApplication(DetailType.UnappliedCash, paDetail.UnappliedCashId);
                         // A nested deposit that was used is unwound in turn. An unused one is just
                         // closed and marked reversed.
-                        if (paymentApplication2.UsedAmount > decimal.Zero)
+                        if (nestedApplication.UsedAmount > decimal.Zero)
                         {
-                            _UnwindPaymentApplication(paymentApplication2);
+                            _UnwindPaymentApplication(nestedApplication);
                         }
                         else
                         {
-                            _ZeroPaymentApplicationBalance(paymentApplication2);
-                            _SetReversedOnPaymentApplication(DetailType.UnappliedCash, paymentApplication2.Id);
+                            _ZeroPaymentApplicationBalance(nestedApplication);
+                            _SetReversedOnPaymentApplication(DetailType.UnappliedCash, nestedApplication.Id);
                         }
                         continue;
                     case "A":
-                        paymentApplication2 = _GetPaymentApplication(DetailType.AdvancedDeposit, paDetail.AdvanceDepositId);
-                        if (paymentApplication2.UsedAmount > decimal.Zero)
+                        nestedApplication = _GetPaymentApplication(DetailType.AdvancedDeposit, paDetail.AdvanceDepositId);
+                        if (nestedApplication.UsedAmount > decimal.Zero)
                         {
-                            _UnwindPaymentApplication(paymentApplication2);
+                            _UnwindPaymentApplication(nestedApplication);
                         }
                         else
                         {
-                            _ZeroPaymentApplicationBalance(paymentApplication2);
-                            _SetReversedOnPaymentApplication(DetailType.AdvancedDeposit, paymentApplication2.Id);
+                            _ZeroPaymentApplicationBalance(nestedApplication);
+                            _SetReversedOnPaymentApplication(DetailType.AdvancedDeposit, nestedApplication.Id);
                         }
                         continue;
                     // Unknown types are skipped. Only the "I" case ever reaches the code after the
@@ -2047,7 +2047,7 @@ namespace PaymentProcessing.Data
                 {
                     while (reader.Read())
                     {
-                        var r = new DepositCheckDetail
+                        var detail = new DepositCheckDetail
                         {
                             Id = reader.ReadInt("Deposit_Check_Detail_Id") ?? 0,
                             DepositCheckId = reader.ReadInt("Deposit_Check_Id") ?? 0,
@@ -2061,7 +2061,7 @@ namespace PaymentProcessing.Data
                             AccountCode = reader.ReadString("Account_Code", "N/A"),
                             CategoryCode = reader.ReadString("Category_Code", "N/A")
                         };
-                        records.Add(r);
+                        records.Add(detail);
                     }
                 }
             }
@@ -2175,7 +2175,7 @@ namespace PaymentProcessing.Data
         /// </summary>
         private List<PaymentApplicationDetail> _GetPaymentApplicationDetails(DetailType type, int parentTableId)
         {
-            var r = new List<PaymentApplicationDetail>();
+            var details = new List<PaymentApplicationDetail>();
             string parentTable, idField, detailField, parentField, uaimField, itemsField;
             switch (type)
             {
@@ -2235,11 +2235,11 @@ namespace PaymentProcessing.Data
                                 MiscellaneousAccount = reader.ReadString("Account_Code", "N/A"),
                                 Reversed = reader.ReadString("Reversed", "N").ToCharArray()[0]
                             };
-                            r.Add(detail);
+                            details.Add(detail);
                         }
                     }
                 }
-                return r;
+                return details;
             }
             catch (Exception e)
             {

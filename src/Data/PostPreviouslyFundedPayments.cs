@@ -308,10 +308,10 @@ INNER JOIN dbo.AR_Category cat ON i.Category_Id = cat.Category_Id
                         Payment = 0 - depositCheck.Amount,
                         Balance = 0
                     };
-                    var ch = new PaymentProcessing.Data.Collections.CollectionsHandler();
+                    var collectionsHandler = new PaymentProcessing.Data.Collections.CollectionsHandler();
                     // The handler gets the shared connection and transaction, so the event is
                     // committed or rolled back together with the rest of the run.
-                    ch.Add(rejectEvent, Connection, Transaction); //this will NOT create a SMART system collection event.
+                    collectionsHandler.Add(rejectEvent, Connection, Transaction); //this will NOT create a SMART system collection event.
                 }
 
                 // The ACH is marked as posted last. It is written only after every other step for
